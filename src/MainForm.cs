@@ -1,17 +1,12 @@
 using System;
 using System.Drawing;
-using ValleTia.Utility.Input.Touch;
 using System.Windows;
 using ValleTia.EnvironmentAPI;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using ABB.Robotics.Reflect;
 using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Environment;
-using ValleTia.Utility.AppSettings;
-using ValleTia.Utility;
-using ABB.Robotics;
 using System.Globalization;
 using System.Configuration;
 

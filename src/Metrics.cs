@@ -23,6 +23,11 @@ namespace ValleTia.StudioAppFramework
 		internal static int RibbonContentAreaHeight = 91;
 		internal static int RibbonGroupTitleHeight = 16;
 		internal static int RibbonTripletItemHeight = 20;
+		/// <summary>
+		/// Vertical gap between triplet rows; double-label rows add RibbonTripletDistDbl per row.
+		/// </summary>
+		internal static int RibbonTripletDist = 2;
+		internal static int RibbonTripletDistDbl = 8;
 		internal static int RibbonScrollButtonWidth = 16;
 		internal static int RibbonSmallButtonHeight = 20;
 		internal static int QuickAccessToolbarHeight = 21;
@@ -166,6 +171,8 @@ namespace ValleTia.StudioAppFramework
 
 			SplitterWidth = (int)(SplitterWidth * halfDpi);
 			RibbonTripletItemHeight = SmallImageSize + 4;
+			RibbonTripletDist = (int)(RibbonTripletDist * halfDpi);
+			RibbonTripletDistDbl = (int)(RibbonTripletDistDbl * halfDpi);
 
 			RibbonGroupDist = (int)(RibbonGroupDist * halfDpi);
 		  RibbonTabDist = (int)(RibbonTabDist * f);

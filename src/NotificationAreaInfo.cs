@@ -4,7 +4,6 @@ using System.Drawing.Drawing2D;
 using ABB.Robotics.RobotStudio;
 using ABB.Robotics.RobotStudio.Environment;
 using ValleTia.EnvironmentAPI;
-using ABB.Robotics.Reflect;
 #pragma warning disable 1591
 
 namespace ValleTia.StudioAppFramework

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using ABB.Robotics.RobotStudio.Environment;
 using System.Drawing;
 using ValleTia.EnvironmentAPI;
-using ValleTia.Services;
 using System.Drawing.Drawing2D;
 
 namespace ValleTia.StudioAppFramework
