@@ -672,6 +672,11 @@ namespace ValleTia.StudioAppFramework
 				ThemeColors.RibbonArrowShadowPen : null);
 		}
 
+		public static void DrawDownArrow(Graphics g, int x, int y, Pen pen)
+		{
+			DrawDownArrow(g, x, y, pen, null);
+		}
+
 		public static void DrawDownArrow(Graphics g, int x, int y, Pen pen, 
 			Pen shadowPen)
 		{

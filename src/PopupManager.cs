@@ -257,7 +257,7 @@ namespace ValleTia.StudioAppFramework
 	    if(isShowingPopups)
 	    {
 		    MainForm mainForm = (MainForm)StudioAppFrameworkHost.MainForm;
-		    mainForm.RibbonControl.ExpandMinimizedRibbon(autoMinimize:false);
+		    mainForm.RibbonControl.ExpandMinimizedRibbon(expand:false);
 	    }
 
 	    // Cleared first so messages raised while closing see no active popup.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using ABB.Robotics.RobotStudio.Environment;
-using ABB.Robotics.RobotStudio.Environment.Docking;
 using ABB.Robotics.RobotStudio;
 
 
@@ -461,7 +460,7 @@ namespace ValleTia.StudioAppFramework
       // Update visibility
       foreach (MdiTabGroup tabGroup in _listTabGroups)
       {
-        DocumentWindow visibleWindow = tabGroup.GetFirstVisibleWindow();
+        DocumentWindow visibleWindow = tabGroup.GetFirstVisibleWindow()?.Window;
 
         if (visibleWindow == null)
         {

@@ -473,15 +473,10 @@ namespace ValleTia.StudioAppFramework
 
 		internal void SetSelectedTab(RibbonTab ribbonTab)
 		{
-			if (ribbonTab == null)
-			{
-				throw new ArgumentNullException();
-			}
-
-			RibbonTabInfo tabInfo = FindRibbonTab(ribbonTab);
+			RibbonTabInfo tabInfo = ribbonTab == null ? null : FindRibbonTab(ribbonTab);
 			if (tabInfo == null)
 			{
-				// A RibbonTab without a RibbonTabInfo, for example one that is hidden, selects the
+				// No tab, or a RibbonTab without a RibbonTabInfo (for example a hidden one), selects the
 				// first visible tab through UIEnvironment instead. That raises
 				// ActiveRibbonTabChanged, which comes back here with a tab that exists.
 				RibbonTab activeTab = UIEnvironment.RibbonTabs.FirstOrDefault(rt => rt.Visible);

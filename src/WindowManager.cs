@@ -286,7 +286,7 @@ namespace ValleTia.StudioAppFramework
 					// An auto-hidden window has no tab group; activating it slides its panel open
 					// instead.
 					AutoHideArea ahArea = _dockArea.GetDockTabInfo(wnd).AutoHideArea;
-					AutoHideControlInfo ctlInfo = ahArea.GetControlInfo(wnd);
+					AutoHideWindowInfo ctlInfo = ahArea.GetControlInfo(wnd);
 					ctlInfo.SlidingWindow.Expand();
 				}
 				else
@@ -480,8 +480,8 @@ namespace ValleTia.StudioAppFramework
 					}
 					if (refWindow is object)
 					{
-						// The auto-hide state is applied before the window is placed, so it enters
-						// the dock area already in that mode.
+						// The dock area ignores this for a window it does not hold yet, and moves the
+						// window to its strip once placed.
 						if (tool.AutoHide)
 						{
 							AutoHideChanged(tool);
