@@ -7,8 +7,8 @@ namespace ValleTia.StudioAppFramework
 	using ABB.Robotics.RobotStudio.Environment;
 
 	/// <summary>
-	/// Owner-drawn list used as a combo box drop-down; selection follows the mouse and arrow keys
-	/// and is written back to the combo.
+	/// Owner-drawn list of a combo box's items (those shown) used as its drop-down; selection
+	/// follows the mouse and arrow keys and is written back to the combo as the item's index there.
 	/// </summary>
 	internal class ComboDropDownList : ListBox, IPopupControl
 	{
@@ -49,7 +49,7 @@ namespace ValleTia.StudioAppFramework
 			for (var q = 0; q < Items.Count; q++)
 			{
 				// The 8 pixels leave room for the text inset and border used when drawing items.
-				var f = 8 + (int)gr.MeasureString((string)Items[q], ThemeManager.Font, 9999, _sf).Width;
+				var f = 8 + (int)gr.MeasureString(((CommandBarComboBoxItem)Items[q]).Text, ThemeManager.Font, 9999, _sf).Width;
 
 				if (f > width)
 				{
@@ -81,7 +81,7 @@ namespace ValleTia.StudioAppFramework
 			r.X += 2;
 			r.Y += 1;
 
-			var txt = this.Items[e.Index].ToString();
+			var txt = ((CommandBarComboBoxItem)Items[e.Index]).Text;
 			gr.DrawString(txt, ThemeManager.Font, Brushes.Black, r, _sf);
 		}
 
@@ -119,7 +119,7 @@ namespace ValleTia.StudioAppFramework
 
 				if (idx >= 0)
 				{
-					_cmdBarCombo.SelectedIndex = idx;
+					_cmdBarCombo.SelectedIndex = _cmdBarCombo.Items.IndexOf((CommandBarComboBoxItem)Items[idx]);
 					var popupManager = PopupManager.FromControl(this);
 
 					if (popupManager != null)
@@ -163,7 +163,7 @@ namespace ValleTia.StudioAppFramework
 
 					if (idx >= 0)
 					{
-						_cmdBarCombo.SelectedIndex = idx;
+						_cmdBarCombo.SelectedIndex = _cmdBarCombo.Items.IndexOf((CommandBarComboBoxItem)Items[idx]);
 					}
 				}
 

@@ -172,10 +172,14 @@ namespace ValleTia.StudioAppFramework
 
 		/// <summary>
 		/// Lets the ribbon see every message first, for its keytips and to close a temporarily
-		/// expanded minimized ribbon on a click elsewhere.
+		/// expanded minimized ribbon on a click elsewhere. F1 while a screen tip shows asks for its
+		/// help.
 		/// </summary>
 		public bool PreFilterMessage(ref Message m)
 		{
+			ScreenTip tip = ScreenTip.ActiveToolTip;
+			if (m.Msg == Win32.WM.KEYDOWN && m.WParam.ToInt32() == (int)Keys.F1 && tip != null && tip.CanHandleF1())
+				return tip.HandleF1();
 			return !_mainForm.IsDisposed && Ribbon.PreFilterMessage(m);
 		}
 

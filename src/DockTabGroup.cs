@@ -154,7 +154,10 @@ namespace ValleTia.StudioAppFramework
 			Control ctl = info.Window.Control;
 			if (ctl != null)
 			{
+				// Under Mono, leaving Dock Fill restores the old bounds without moving the native
+				// window; emptied bounds make the layout below move it.
 				ctl.Dock = DockStyle.None;
+				ctl.Bounds = Rectangle.Empty;
 				Controls.Add(ctl);
 			}
 			UpdateTabs();

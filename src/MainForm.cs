@@ -516,7 +516,7 @@ namespace ValleTia.StudioAppFramework
 			}
 			else if (m.Msg == Win32.WM_COPYDATA)
 			{
-			    StudioAppFrameworkHost.OnCopyData(m.LParam);
+			    StudioAppFrameworkHost.CopyData(m.LParam);
 			}
 
 			base.WndProc(ref m);

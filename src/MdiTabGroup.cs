@@ -78,8 +78,8 @@ namespace ValleTia.StudioAppFramework
             cmdBtnRename.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnRename_UpdateUI);
             cmdBtnHorizGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnHorizGroup_UpdateUI);
             cmdBtnVertGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnVertGroup_UpdateUI);
-            cmdBtnNextGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnPrevGroup_UpdateCommandUI);
-            cmdBtnPrevGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnNextGroup_UpdateCommandUI);
+            cmdBtnNextGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnNextGroup_UpdateCommandUI);
+            cmdBtnPrevGroup.UpdateCommandUI += new UpdateCommandUIEventHandler(cmdBtnPrevGroup_UpdateCommandUI);
 
             cmdBtnFullScreen.DefaultEnabled = true;
 
@@ -87,8 +87,8 @@ namespace ValleTia.StudioAppFramework
             cmdBtnRename.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnRename_Click);
             cmdBtnHorizGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnHorizGroup_Click);
             cmdBtnVertGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnVertGroup_Click);
-            cmdBtnNextGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnPrevGroup_ExecuteCommand);
-            cmdBtnPrevGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnNextGroup_ExecuteCommand);
+            cmdBtnNextGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnNextGroup_ExecuteCommand);
+            cmdBtnPrevGroup.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnPrevGroup_ExecuteCommand);
             cmdBtnFullScreen.ExecuteCommand += new ExecuteCommandEventHandler(cmdBtnFullScreen_ExecuteCommand);
 
             _fullScreenBitmap = new Bitmap(typeof(MdiTabGroup), "Images.CaptionFullScreen.bmp");

@@ -274,10 +274,14 @@ namespace ValleTia.StudioAppFramework
             {
                 if (itm.Tag == page)
                 {
+                    string shown = itm.Caption;
                     itm.Caption = page.Caption;
 
                     if (page.Modified)
                         itm.Caption += "*";
+                    // The list box draws captions only when painted.
+                    if (itm.Caption != shown)
+                        _listBox.Invalidate();
                 }
             }
         }

@@ -395,6 +395,12 @@ namespace ValleTia.StudioAppFramework
           CloseActivePopup();
           return true;
         }     
+
+        // F1 asks for help on the popup's tracked item (or the popup itself).
+        if (keycode == (int)Keys.F1 && _activePopup.HandleF1())
+        {
+          return true;
+        }
       }
 
       return _activePopup.PopupMessage(m);

@@ -330,6 +330,10 @@ namespace ValleTia.StudioAppFramework
         throw new ArgumentException();
       }
       Controls.RemoveAt(index); // remove tab group
+      // Disposed, or Mono would still paint it and pass it mouse moves; the control it may still
+      // hold belongs to a window that is closing or moving to another group, so it is kept.
+      tabGroup.Controls.Clear();
+      tabGroup.Dispose();
 
       // Remove splitter.
       if (_listTabGroups.Count > 0)

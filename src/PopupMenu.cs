@@ -402,6 +402,7 @@ namespace ValleTia.StudioAppFramework
                     {
                         ExecuteItemCommand(selectedHotKey);
                     }
+                    return true;
                 }
                 else if (key == 0x26) //Up
                 {
@@ -685,11 +686,9 @@ namespace ValleTia.StudioAppFramework
             Point pos = new Point(this.Width - 1, GetItemVerticalPosition(_trackItem));
             pos = this.PointToScreen(pos);
 
+            // ShowPopupAsync fills and lays out the child before it returns, so the keyboard can
+            // track its first item at once.
             PopupMenu childPopup = new PopupMenu(commandBarPopup, false);
-            // The synchronous path fills and lays out the child before it is shown, so the
-            // keyboard can track its first item at once.
-            childPopup.UpdateContent();
-            childPopup.Render();
             _activeChildPopup = childPopup;
             _activeChildPopupItem = _trackItem;
             PopupManager.ShowPopupAsync(_activeChildPopup, pos);
@@ -712,8 +711,6 @@ namespace ValleTia.StudioAppFramework
                 return;
 
             PopupMenu childPopup = new PopupMenu(commandBarPopup, false);
-            childPopup.UpdateContent();
-            childPopup.Render();
             _activeChildPopup = childPopup;
             // A gallery submenu has no list item, so a tick that finds the cursor in the child
             // leaves no list item tracked.
@@ -735,7 +732,6 @@ namespace ValleTia.StudioAppFramework
 
             Point pos = GetNewChildPopupPosition();
 
-            // Unlike ShowChildPopup, the content is neither updated nor rendered here.
             _activeChildPopup = new PopupMenu(commandBarPopup, false);
             _activeChildPopup.Closed += _activeChildPopup_Closed;
             _activeChildPopupItem = _trackItem;

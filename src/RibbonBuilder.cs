@@ -50,6 +50,9 @@ namespace ValleTia.StudioAppFramework
         {
             if (!m_mustRebuildTabList && !force)
                 return;
+            // A pending full rebuild (say a tab was added) is not narrowed to the contextual tabs.
+            if (m_mustRebuildTabList)
+                ctxTabsOnly = false;
             m_mustRebuildTabList = false;
 
             // Save flash animation per tab so that it can be preserved after re-creating the list.
@@ -499,7 +502,7 @@ namespace ValleTia.StudioAppFramework
                             }
                             ++TripletRow;
 
-                            string text = (ctrlLayout == RibbonControlLayout.SmallDoubleLabel || ctrlLayout == RibbonControlLayout.SmallDoubleLabelNoText) ? null : c.Caption.Replace("...", "").Replace("&", "").Trim();
+                            string text = (ctrlLayout == RibbonControlLayout.SmallTripleNoText || ctrlLayout == RibbonControlLayout.SmallDoubleLabelNoText) ? null : c.Caption.Replace("...", "").Replace("&", "").Trim();
 
                             var w = RibbonTabRenderer.CalcTripletItemWidth(g, c, text);
                             if (w > TripletSize)

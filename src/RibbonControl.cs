@@ -866,11 +866,11 @@ namespace ValleTia.StudioAppFramework
 			string text = UIEnvironment.MainWindow.Caption;
 
 			// The title text is centred between the Quick Access Toolbar and the caption buttons.
-			// When contextual tabs are visible, their captions are excluded from that space too.
+			// When contextual tabs are visible, it is centred right of their captions.
 			int captionButtonsEdge = SystemInformation.CaptionButtonSize.Width * 3 + 4;
 			int captionButtonsLeftEdge = _quickAccessToolbar.Right + 15;
-			if (UIEnvironment.VisibleRibbonContextualTabs.Any())
-				captionButtonsEdge = Math.Max(Width - _ribbonBuilder.ContextTabStartPos, captionButtonsEdge);
+			if (_ctxTabGroups.Count > 0)
+				captionButtonsLeftEdge = Math.Max(_ctxTabGroups[_ctxTabGroups.Count - 1].Pos + _ctxTabGroups[_ctxTabGroups.Count - 1].Width, captionButtonsLeftEdge);
 
 			int imageX, imageY;
 			if (ThemeManager.IsDwmEnabled)
@@ -1669,10 +1669,10 @@ namespace ValleTia.StudioAppFramework
 				{
 					Dock = DockStyle.Top;
 					Height = Metrics.TitleAndRibbonTabHeight;
-					// Restoring docking also restores the child index. Dock order depends on
-					// z-order, so index 5 decides where the ribbon docks relative to the form's
-					// other docked children.
-					mainForm.Controls.SetChildIndex(this, 5);
+					// Restoring docking also restores the child index. The last child docks first,
+					// so the ribbon spans the full width above the form's other docked children (a
+					// fixed index shifted once the backstage was brought to the front).
+					mainForm.Controls.SetChildIndex(this, mainForm.Controls.Count - 1);
 					mainForm.Padding = new Padding(0, 0, 0, 0);
 				}
 				// The flag is set only after the layout change, and the whole branch is skipped

@@ -408,12 +408,12 @@ namespace ValleTia.StudioAppFramework
 					if (item.ClickButton != null)
 						EventDispatcher.RaiseUpdateUI(item.ClickButton, out enabled, out isChecked);
 					if (enabled)
-						list.Items.Add(item.Text);
+						list.Items.Add(item);
 				}
 				if (list.Items.Count == 0)
 					return;
-				if (combo.SelectedIndex >= 0 && combo.SelectedIndex < list.Items.Count)
-					list.SelectedIndex = combo.SelectedIndex;
+				if (combo.SelectedIndex >= 0 && combo.SelectedIndex < combo.Items.Count)
+					list.SelectedItem = combo.Items[combo.SelectedIndex];
 				// The list drops from the combo's field, which ends at the item's right edge.
 				int width = rii.Type == RibbonItemType.Small ? rii.ComboWidth + Metrics.ToolBarComboButtonWidth : rect.Width;
 				pt.X = rect.Right - width;

@@ -83,8 +83,8 @@ namespace ValleTia.StudioAppFramework
         }
 
         /// <summary>
-        /// Simple tip sized to one line of caption plus padding; it has no control, so the F1 and
-        /// image paths are never used for it.
+        /// Simple tip sized to one line of caption plus padding; it has no control, so it has no
+        /// image and no help.
         /// </summary>
         public ScreenTip(string caption)
         {
@@ -108,7 +108,7 @@ namespace ValleTia.StudioAppFramework
         /// </summary>
         internal bool CanHandleF1()
         {
-            return StudioAppFrameworkHost.RaiseCanShowHelp(_control.HelpId ?? _control.Id);
+            return _control != null && StudioAppFrameworkHost.RaiseCanShowHelp(_control.HelpId ?? _control.Id);
         }
 
         internal bool HandleF1()

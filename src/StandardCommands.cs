@@ -1,5 +1,4 @@
 using System.IO;
-using System.Linq;
 using ABB.Robotics.RobotStudio.Environment;
 using ValleTia.StudioAppFramework.Properties;
 
@@ -7,7 +6,7 @@ namespace ValleTia.StudioAppFramework
 {
 	/// <summary>
 	/// The commands the framework's own menus name by id. Those the framework can carry out run
-	/// here; the host handles ConfigureCommands.
+	/// here; the host handles ConfigureCommands and ViewControlBars.
 	/// </summary>
 	internal static class StandardCommands
 	{
@@ -27,21 +26,7 @@ namespace ValleTia.StudioAppFramework
 			minimize.ExecuteCommand += (s, e) => UIEnvironment.RibbonMinimized = !UIEnvironment.RibbonMinimized;
 			minimize.UpdateCommandUI += (s, e) => e.Checked = UIEnvironment.RibbonMinimized;
 
-			// The tool windows, checked while visible; a click shows or hides one.
-			CommandBarButtonGroup controlBars = new CommandBarButtonGroup("ViewControlBars");
-			controlBars.HandleButtons = true;
-			controlBars.DisplayCommandGroup += (s, e) =>
-			{
-				foreach (ToolWindow wnd in UIEnvironment.Windows.OfType<ToolWindow>())
-					e.AddItem(wnd.Caption, wnd, wnd.Visible);
-			};
-			controlBars.ExecuteCommand += (s, e) =>
-			{
-				ToolWindow wnd = (ToolWindow)e.Tag;
-				wnd.Visible = !wnd.Visible;
-				if (wnd.Visible)
-					wnd.Activate();
-			};
+			Add("ViewControlBars", Resources.MenuWindows);
 
 			WindowManager.MainForm.Shown += (s, e) =>
 			{

@@ -265,6 +265,8 @@ namespace ValleTia.StudioAppFramework
 						ToolBarItem item = new ToolBarItem();
 						_listItems.Add ( item );
 						item.Control = ctl;
+						// UpdateItem places a hosted control at the item's X.
+						item.X = baseX;
 
 						UpdateItem ( g,item );
 
@@ -651,12 +653,12 @@ namespace ValleTia.StudioAppFramework
 									continue;
 							}
 							
-							list.Items.Add(cmdItem.Text);
+							list.Items.Add(cmdItem);
 						}
 
 						if (list.Items.Count > 0)
 						{
-							if (comboBox.SelectedIndex >= 0) { list.SelectedIndex = comboBox.SelectedIndex; }
+							if (comboBox.SelectedIndex >= 0) { list.SelectedItem = comboBox.Items[comboBox.SelectedIndex]; }
 
 							_activePopup = new PopupContainer(list);
 							_activePopup.Closed += popup_Closed;

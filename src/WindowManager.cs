@@ -597,10 +597,21 @@ namespace ValleTia.StudioAppFramework
 		public void ThemeChanged()
 		{
             ThemeColors.ApplyCurrentTheme();
-            StudioAppFrameworkHost.MainForm.Invalidate(true);
+            InvalidateAll(StudioAppFrameworkHost.MainForm);
             // invalidate ribbon
             ((MainForm)StudioAppFrameworkHost.MainForm).RibbonControl.OnThemeChanged();
         }
+
+		/// <summary>
+		/// Marks the control and every control inside it for repaint; under Mono Invalidate(true)
+		/// reaches the direct children only.
+		/// </summary>
+		private static void InvalidateAll(Control ctl)
+		{
+			ctl.Invalidate();
+			foreach (Control child in ctl.Controls)
+				InvalidateAll(child);
+		}
 
 		// Called when the "fullscreen" state of a document window changes
 		public void FullScreenChanged(DocumentWindow wnd)
@@ -624,6 +635,9 @@ namespace ValleTia.StudioAppFramework
 				// dispose the document's control with it.
 				wnd.Control.Dock = DockStyle.None;
 				_fullScreenWindow.Controls.Remove(wnd.Control);
+				// Mono undocks without moving the native window, whose full-screen bounds come back
+				// when the control is shown; an empty size makes the tab group's placement a change.
+				wnd.Control.Size = Size.Empty;
 				_fullScreenWindow.Close();
 				_fullScreenWindow = null;
 			}

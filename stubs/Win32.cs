@@ -221,7 +221,14 @@ namespace ValleTia.StudioAppFramework
 			if ((flags & SWP.NOZORDER) == 0)
 			{
 				if (hWndInsertAfter == new IntPtr(-1) && c is Form)
+				{
 					((Form)c).TopMost = true;
+					c.BringToFront();
+					if (_topMost.Count == 0)
+						Application.Idle += KeepTopMost;
+					_topMost.RemoveAll(f => f == c || f.IsDisposed);
+					_topMost.Add((Form)c);
+				}
 				else if (hWndInsertAfter == new IntPtr(-2) && c is Form)
 					((Form)c).TopMost = false;
 				else
@@ -236,6 +243,22 @@ namespace ValleTia.StudioAppFramework
 			else if ((flags & SWP.HIDEWINDOW) != 0)
 				c.Visible = false;
 			return true;
+		}
+
+		static readonly List<Form> _topMost = new List<Form>();
+		static int _shownForms;
+
+		/// <summary>
+		/// X without a window manager keeps no top-most band: once another form has been shown, the
+		/// visible top-most forms are raised again, in the order they were made top-most.
+		/// </summary>
+		static void KeepTopMost(object sender, EventArgs e)
+		{
+			int shown = Application.OpenForms.Cast<Form>().Count(f => f.Visible && !f.TopMost);
+			if (shown > _shownForms)
+				foreach (Form f in _topMost.Where(f => f.Visible))
+					f.BringToFront();
+			_shownForms = shown;
 		}
 
 		/// <summary>A rounded rectangle region; the handle stands for a Region kept here.</summary>
