@@ -161,7 +161,9 @@ namespace StudioAppFramework.Example
 			var explorer = new ToolWindow("Explorer", tree, "Explorer");
 			UIEnvironment.Windows.Add(explorer, DockStyle.Left);
 			UIEnvironment.Windows.Add(new ToolWindow("Properties", new ListBox { Items = { "Name", "Size" } }, "Properties"), DockStyle.Left, explorer, true);
-			UIEnvironment.Windows.Add(new ToolWindow("Output", new TextBox { Multiline = true, Text = "Output" }, "Output"), DockStyle.Bottom);
+			var output = new ToolWindow("Output", new TextBox { Multiline = true, Text = "Output" }, "Output");
+			output.SetTabVisibility(UIEnvironment.RibbonTabs[0], true);
+			UIEnvironment.Windows.Add(output, DockStyle.Bottom);
 			UIEnvironment.Windows.Add(new ToolWindow("Search", new TextBox(), "Search"), DockStyle.None);
 			UIEnvironment.Windows.Add(new ToolWindow("Toolbox", new ListBox { Items = { "Pointer", "Line" } }, "Toolbox") { AutoHide = true }, DockStyle.Right);
 
