@@ -30,8 +30,7 @@ namespace ValleTia.StudioAppFramework
 			{
 				IEnumerable<XElement> windows = grp.Tabs.Select(t => WindowElement(t.Window, false))
 					.Concat(infos.Where(i => i.AutoHideArea != null && i.HomeGroup == grp).Select(i => WindowElement(i.Window, true)));
-				bool leftOrRight = grp.Dock == DockStyle.Left || grp.Dock == DockStyle.Right;
-				XElement group = new XElement("Group", new XAttribute("Dock", grp.Dock), new XAttribute("Size", leftOrRight ? grp.Width : grp.Height), windows);
+				XElement group = new XElement("Group", new XAttribute("Dock", grp.Dock), new XAttribute("Size", DockArea.IsLeftOrRight(grp.Dock) ? grp.Width : grp.Height), windows);
 				if (group.HasElements)
 					root.Add(group);
 			}
@@ -70,7 +69,7 @@ namespace ValleTia.StudioAppFramework
 				ToolWindow first = windows[0].Window;
 				first.Dock(dock);
 				Size s = first.Size;
-				first.Size = dock == DockStyle.Left || dock == DockStyle.Right ? new Size(size, s.Height) : new Size(s.Width, size);
+				first.Size = DockArea.IsLeftOrRight(dock) ? new Size(size, s.Height) : new Size(s.Width, size);
 				foreach (var w in windows.Skip(1))
 					w.Window.DockTabbed(first);
 				foreach (var w in windows.Where(w => w.AutoHide))

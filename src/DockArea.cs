@@ -35,13 +35,13 @@ namespace ValleTia.StudioAppFramework
 		/// <summary>
 		/// Docks the window in a new group: along the outer edge, beside the document area (no
 		/// reference window), or beside the reference window's group (inside it, on the group's
-		/// edge, when dock points away from that edge; outside it otherwise). index, when not -1,
-		/// is the child index for the new group's splitter instead.
+		/// edge, when dock points away from that edge; outside it otherwise). index is not used
+		/// (every caller passes -1).
 		/// </summary>
 		public void AddDockedWindow(ToolWindow wnd, ToolWindow refWnd, DockStyle dock, bool outer, int index)
 		{
 			DockTabInfo info = Detach(wnd);
-			int pos = DockIndex(refWnd, ref dock, outer, index);
+			int pos = DockIndex(refWnd, ref dock, outer);
 
 			SuspendLayout();
 			DockTabGroup grp = new DockTabGroup(this);
@@ -66,7 +66,7 @@ namespace ValleTia.StudioAppFramework
 		public Rectangle CalcDockRectangle(ToolWindow wnd, ToolWindow refWnd, DockStyle dock, bool outer, int index)
 		{
 			Rectangle rc = DisplayRectangle;
-			int pos = DockIndex(refWnd, ref dock, outer, index);
+			int pos = DockIndex(refWnd, ref dock, outer);
 			for (int i = Controls.Count - 1; i >= pos; i--)
 			{
 				Control c = Controls[i];
@@ -303,13 +303,11 @@ namespace ValleTia.StudioAppFramework
 		/// Child index for a new group's splitter (the group goes just above it), and the edge the
 		/// group docks to. See AddDockedWindow.
 		/// </summary>
-		private int DockIndex(ToolWindow refWnd, ref DockStyle dock, bool outer, int index)
+		private int DockIndex(ToolWindow refWnd, ref DockStyle dock, bool outer)
 		{
-			if (index != -1)
-				return index;
 			if (outer)
 				return Controls.Count;
-			DockTabGroup grp = refWnd == null ? null : GetDockTabGroup(refWnd);
+			DockTabGroup grp = GetDockTabGroup(refWnd);
 			if (grp == null)
 				return Controls.GetChildIndex(_mdiClient) + 1;
 			int i = Controls.GetChildIndex(grp);
@@ -384,7 +382,7 @@ namespace ValleTia.StudioAppFramework
 			}
 		}
 
-		private static bool IsLeftOrRight(DockStyle dock)
+		internal static bool IsLeftOrRight(DockStyle dock)
 		{
 			return dock == DockStyle.Left || dock == DockStyle.Right;
 		}

@@ -44,9 +44,9 @@ namespace ValleTia.StudioAppFramework
 		{
 			CloseBitmap = new Bitmap(typeof(DockTabGroup), "Images.CaptionClose.bmp");
 			CloseBitmap.MakeTransparent();
-			PinBitmap = CreatePinBitmap();
-			UnpinBitmap = CreatePinBitmap();
-			UnpinBitmap.RotateFlip(RotateFlipType.Rotate90FlipNone);
+			// No pin art is had: blank placeholders.
+			PinBitmap = new Bitmap(10, 10);
+			UnpinBitmap = new Bitmap(10, 10);
 
 			CommandBarButton btnFloat = new CommandBarButton(null, Properties.Resources.DockWindowFloat);
 			CommandBarButton btnAutoHide = new CommandBarButton(null, Properties.Resources.DockWindowAutoHide);
@@ -223,20 +223,6 @@ namespace ValleTia.StudioAppFramework
 		{
 			foreach (DockTabInfo tab in _tabs.ToList())
 				tab.Window.AutoHide = true;
-		}
-
-		private static Bitmap CreatePinBitmap()
-		{
-			// Head, crossbar and needle of a pin seen from the side.
-			Bitmap bmp = new Bitmap(10, 10);
-			using (Graphics g = Graphics.FromImage(bmp))
-			{
-				g.DrawRectangle(Pens.Black, 3, 0, 4, 5);
-				g.DrawLine(Pens.Black, 6, 1, 6, 4);
-				g.DrawLine(Pens.Black, 1, 6, 9, 6);
-				g.DrawLine(Pens.Black, 5, 7, 5, 9);
-			}
-			return bmp;
 		}
 
 		private void Window_ActiveWindowChanged(object sender, EventArgs e)

@@ -1,4 +1,3 @@
-using System;
 using ABB.Robotics.RobotStudio.Environment;
 
 namespace ValleTia.StudioAppFramework

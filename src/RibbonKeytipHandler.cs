@@ -14,7 +14,7 @@ namespace ValleTia.StudioAppFramework
 	/// </summary>
 	internal class RibbonKeytipHandler
 	{
-		const int WM_KEYDOWN = 0x100, WM_KEYUP = 0x101, WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105, VK_MENU = 0x12;
+		const int WM_SYSKEYDOWN = 0x104, WM_SYSKEYUP = 0x105, VK_MENU = 0x12;
 
 		readonly RibbonControl _ribbon;
 		readonly Dictionary<char, Action> _keys = new Dictionary<char, Action>();
@@ -133,7 +133,7 @@ namespace ValleTia.StudioAppFramework
 		/// <summary>Returns true when the message was a keytip key and is handled.</summary>
 		public bool PreFilterMessage(Message m)
 		{
-			if (m.Msg == WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN)
+			if (m.Msg == Win32.WM_KEYDOWN || m.Msg == WM_SYSKEYDOWN)
 			{
 				int key = m.WParam.ToInt32();
 				// Alt pressed and released with no other key in between toggles the keytips.
@@ -152,7 +152,7 @@ namespace ValleTia.StudioAppFramework
 				}
 				return true;
 			}
-			if ((m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP) && m.WParam.ToInt32() == VK_MENU && _altAlone)
+			if ((m.Msg == Win32.WM_KEYUP || m.Msg == WM_SYSKEYUP) && m.WParam.ToInt32() == VK_MENU && _altAlone)
 			{
 				_altAlone = false;
 				if (_state == KeytipHandlerState.None && _ribbon.Visible && _ribbon.QuickAccessToolbar != null && PopupManager.FromControl(_ribbon).ActivePopup == null)
@@ -162,7 +162,7 @@ namespace ValleTia.StudioAppFramework
 				return true;
 			}
 			// Any mouse press leaves keytip mode.
-			if (_state != KeytipHandlerState.None && (m.Msg == 0x201 || m.Msg == 0xA1 || m.Msg == 0x204 || m.Msg == 0xA4))
+			if (_state != KeytipHandlerState.None && (m.Msg == Win32.WM.LBUTTONDOWN || m.Msg == Win32.WM.NCLBUTTONDOWN || m.Msg == Win32.WM.RBUTTONDOWN || m.Msg == Win32.WM.NCRBUTTONDOWN))
 				Dismiss();
 			return false;
 		}

@@ -73,7 +73,6 @@ namespace ValleTia.StudioAppFramework
 			public const uint NOZORDER = 0x0004;
 			public const uint NOACTIVATE = 0x0010;
 			public const uint SHOWWINDOW = 0x0040;
-			public const uint HIDEWINDOW = 0x0080;
 		}
 
 		/// <summary>SetWindowPos flags under their full names.</summary>
@@ -210,29 +209,22 @@ namespace ValleTia.StudioAppFramework
 		}
 
 		/// <summary>
-		/// Moves, sizes, shows or hides the window; HWND_TOPMOST (-1) makes a form top-most. Activation
-		/// is never taken here (every caller passes SWP_NOACTIVATE).
+		/// Moves, sizes or shows the window; HWND_TOPMOST (-1) makes a form top-most (the only z-order
+		/// callers ask for). Activation is never taken here (every caller passes SWP_NOACTIVATE).
 		/// </summary>
 		public static bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int x, int y, int cx, int cy, uint flags)
 		{
 			Control c = Control.FromHandle(hWnd);
 			if (c == null)
 				return false;
-			if ((flags & SWP.NOZORDER) == 0)
+			if ((flags & SWP.NOZORDER) == 0 && hWndInsertAfter == new IntPtr(-1) && c is Form)
 			{
-				if (hWndInsertAfter == new IntPtr(-1) && c is Form)
-				{
-					((Form)c).TopMost = true;
-					c.BringToFront();
-					if (_topMost.Count == 0)
-						Application.Idle += KeepTopMost;
-					_topMost.RemoveAll(f => f == c || f.IsDisposed);
-					_topMost.Add((Form)c);
-				}
-				else if (hWndInsertAfter == new IntPtr(-2) && c is Form)
-					((Form)c).TopMost = false;
-				else
-					c.BringToFront();
+				((Form)c).TopMost = true;
+				c.BringToFront();
+				if (_topMost.Count == 0)
+					Application.Idle += KeepTopMost;
+				_topMost.RemoveAll(f => f == c || f.IsDisposed);
+				_topMost.Add((Form)c);
 			}
 			if ((flags & SWP.NOMOVE) == 0)
 				c.Location = new Point(x, y);
@@ -240,8 +232,6 @@ namespace ValleTia.StudioAppFramework
 				c.Size = new Size(cx, cy);
 			if ((flags & SWP.SHOWWINDOW) != 0)
 				c.Visible = true;
-			else if ((flags & SWP.HIDEWINDOW) != 0)
-				c.Visible = false;
 			return true;
 		}
 

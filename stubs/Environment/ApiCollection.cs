@@ -29,14 +29,6 @@ namespace ABB.Robotics.RobotStudio.Environment
 			_changed?.Invoke(item, false);
 		}
 
-		protected override void SetItem(int index, T item)
-		{
-			T old = this[index];
-			base.SetItem(index, item);
-			_changed?.Invoke(old, false);
-			_changed?.Invoke(item, true);
-		}
-
 		protected override void ClearItems()
 		{
 			var old = this.ToList();

@@ -1,6 +1,5 @@
 // Stand-in for the host's add-in API (outside code that can't be had here): ribbon tabs, groups,
 // contextual tab groups and the per-size layout of a group's controls.
-using System;
 using System.Collections.Generic;
 using System.Drawing;
 using ValleTia.EnvironmentAPI;
@@ -70,7 +69,6 @@ namespace ABB.Robotics.RobotStudio.Environment
 	{
 		private static readonly RibbonControlLayout[] _defaultLayout = { RibbonControlLayout.Large, RibbonControlLayout.SmallTriple, RibbonControlLayout.SmallTripleNoText };
 		private readonly Dictionary<CommandBarControl, RibbonControlLayout[]> _layouts = new Dictionary<CommandBarControl, RibbonControlLayout[]>();
-		private readonly Dictionary<CommandBarControl, bool[]> _visibility = new Dictionary<CommandBarControl, bool[]>();
 		private string _caption;
 		private Image _image, _largeImage;
 		private CommandBarButton _button;
@@ -124,17 +122,10 @@ namespace ABB.Robotics.RobotStudio.Environment
 			Changed();
 		}
 
-		/// <summary>Whether the control shows at large, medium and small group size.</summary>
+		/// <summary>Whether the control shows at large, medium and small group size: always, nothing hides one.</summary>
 		public bool[] GetControlVisibility(CommandBarControl control)
 		{
-			bool[] visible;
-			return _visibility.TryGetValue(control, out visible) ? visible : new[] { true, true, true };
-		}
-
-		public void SetControlVisibility(CommandBarControl control, bool large, bool medium, bool small)
-		{
-			_visibility[control] = new[] { large, medium, small };
-			Changed();
+			return new[] { true, true, true };
 		}
 
 		private void Changed()

@@ -93,12 +93,6 @@ namespace ABB.Robotics.RobotStudio.Environment
 			}
 		}
 
-		/// <summary>True when the window is the shown tab of its tab group.</summary>
-		public bool IsActiveTab
-		{
-			get { return Setup.WindowManager != null && Setup.WindowManager.IsActiveTab(this); }
-		}
-
 		public void Activate()
 		{
 			Setup.WindowManager?.ActivateWindow(this, true);
@@ -163,11 +157,6 @@ namespace ABB.Robotics.RobotStudio.Environment
 		{
 			get { return _size; }
 			set { _size = value; Setup.WindowManager?.WindowSizeChanged(this); }
-		}
-
-		public bool IsDocked
-		{
-			get { return Setup.WindowManager != null && Setup.WindowManager.IsDocked(this); }
 		}
 
 		public void Dock(DockStyle dockStyle, ToolWindow referenceWindow = null)
@@ -292,12 +281,6 @@ namespace ABB.Robotics.RobotStudio.Environment
 			base.RemoveItem(index);
 			Setup.WindowManager?.WindowRemoved(item);
 			Removed?.Invoke(this, new WindowCollectionChangedEventArgs(item));
-		}
-
-		protected override void ClearItems()
-		{
-			while (Count > 0)
-				RemoveItem(Count - 1);
 		}
 
 		public event EventHandler<WindowCollectionChangedEventArgs> Removed;

@@ -1,6 +1,5 @@
 // Stand-in for the host's add-in API (outside code that can't be had here): the framework asks
 // it to raise the API objects' events (commands, command state, menus, panes, exit, activation).
-using System.Linq;
 using System.Threading.Tasks;
 using ABB.Robotics.RobotStudio.Environment;
 

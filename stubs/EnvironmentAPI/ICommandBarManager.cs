@@ -6,8 +6,6 @@ namespace ValleTia.EnvironmentAPI
 {
 	public interface ICommandBarManager
 	{
-		/// <summary>Runs on idle: command states are asked again and shown.</summary>
-		void UpdateUI();
 		/// <summary>A control's caption, image, visibility or child controls changed.</summary>
 		void ControlChanged(CommandBarControl control);
 		/// <summary>A ribbon group's caption, images or controls changed.</summary>
@@ -22,7 +20,5 @@ namespace ValleTia.EnvironmentAPI
 		void RibbonMinimizedChanged();
 		/// <summary>UIEnvironment.BackstageVisible changed.</summary>
 		void BackstageVisibleChanged();
-		/// <summary>Makes a toolbar control that shows the command bar's controls.</summary>
-		IToolbarControl CreateStandAloneToolBar(CommandBar commandBar);
 	}
 }

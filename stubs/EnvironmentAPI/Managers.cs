@@ -13,8 +13,6 @@ namespace ValleTia.EnvironmentAPI
 		void ShowNotificationArea(Image image, string text, CommandBarPopup menuPopup, string helpId, DocumentWindow associatedWindow);
 		void HideNotificationArea();
 		void ActivateWindow(Window wnd, bool focus);
-		bool IsDocked(ToolWindow wnd);
-		bool IsActiveTab(Window wnd);
 		Form GetMainForm();
 		void ControlChanged(Window wnd, Control prevControl);
 		void WindowRemoved(Window wnd);
@@ -36,8 +34,6 @@ namespace ValleTia.EnvironmentAPI
 		void LoadWindowConfiguration(TextReader reader);
 		void SaveWindowConfiguration(TextWriter writer);
 		void LaunchOptionsPage(string pageID);
-		/// <summary>Makes the window holding the keyboard focus the active one.</summary>
-		void UpdateActiveWindow();
 	}
 
 	public interface IStatusBarManager
@@ -51,7 +47,7 @@ namespace ValleTia.EnvironmentAPI
 		void SizeChanged(StatusBarPane pane);
 	}
 
-	/// <summary>A toolbar made by ICommandBarManager.CreateStandAloneToolBar.</summary>
+	/// <summary>A toolbar made by the framework's command-bar manager.</summary>
 	public interface IToolbarControl
 	{
 	}
@@ -59,8 +55,6 @@ namespace ValleTia.EnvironmentAPI
 	/// <summary>A framework control that shows command bar controls.</summary>
 	public interface IControlContainer
 	{
-		/// <summary>The control at a screen point, or null.</summary>
-		CommandBarControl GetControlAt(Point p);
 	}
 
 	/// <summary>An item of a CommandBarButtonGroup; a null Caption stands for a separator.</summary>
