@@ -158,11 +158,13 @@ namespace ValleTia.StudioAppFramework {
                 // Force a new row if there is a separator
                 CommandBarSeparator separator = control as CommandBarSeparator;
                 if (separator != null) {
-                    column = 0;
-                    pt.X = 0;
-                    // The separator moves down one row and is then laid out below as a button in
-                    // column 0.
-                    pt.Y += itemSize.Height;
+                    // A partly filled row is closed, as for a header; the separator is then laid
+                    // out below as a button in column 0.
+                    if (column > 0) {
+                        column = 0;
+                        pt.X = 0;
+                        pt.Y += itemSize.Height;
+                    }
                     // Note: Don't continue here since a CommandBarSeparator is a CommandBarButton
                 }
 

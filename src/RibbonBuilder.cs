@@ -77,7 +77,8 @@ namespace ValleTia.StudioAppFramework
 
             var g = m_ribbon.CreateGraphics();
             int x = Metrics.RibbonTabStartPos;
-            MinTabsWidth = 0;
+            // The kept File and main tabs count 30 pixels each, as in a full build below.
+            MinTabsWidth = ctxTabsOnly ? 30 * tabList.Count : 0;
             if (!ctxTabsOnly)
             {
                 // calculate Files tab
@@ -704,9 +705,8 @@ namespace ValleTia.StudioAppFramework
                     col++;
                     if (groupInfo != null)
                     {
-                        // Rect.X is an absolute position but width is relative to x, so this value
-                        // equals the true subgroup width only when x is 0.
-                        groupInfo.Rect.Width = width - groupInfo.Rect.X;
+                        // Rect.X is an absolute position and width is relative to x.
+                        groupInfo.Rect.Width = x + width - groupInfo.Rect.X;
                         groupInfo = null;
                     }
                     width = 0;
@@ -726,7 +726,7 @@ namespace ValleTia.StudioAppFramework
                 {
                     if (groupInfo != null)
                     {
-                        groupInfo.Rect.Width = width - groupInfo.Rect.X;
+                        groupInfo.Rect.Width = x + width - groupInfo.Rect.X;
                         // A separator closes the current subgroup and leaves a 4-pixel gap before
                         // the next one.
                         width += 4;
@@ -759,7 +759,7 @@ namespace ValleTia.StudioAppFramework
                 width += w;
             }
             if (groupInfo != null)
-                groupInfo.Rect.Width = width - groupInfo.Rect.X;
+                groupInfo.Rect.Width = x + width - groupInfo.Rect.X;
             return totMaxWidth;
         }
 

@@ -763,7 +763,7 @@ namespace ValleTia.StudioAppFramework
                 if (cbc == null)
                     break;
 
-                Image image = cbc.Image ?? cbc.LargeImage;
+                Image image = cbc.Image ?? cbc.LargeImage ?? CommandBarManager.DefaultImage;
                 // Each cell is the gallery item width plus padding on both sides. For example, 48
                 // + 2·4 = 56 px.
                 int itemW = popup.GalleryItemSize.Width + Metrics.GalleryPadding * 2;
@@ -780,7 +780,8 @@ namespace ValleTia.StudioAppFramework
                     itemRect.Inflate(1, 1);
                 }
 
-                Size targetSize = image.Size;
+                // Without an image the cell is laid out for one of the gallery item size.
+                Size targetSize = image != null ? image.Size : popup.GalleryItemSize;
                 Rectangle imageRect = itemRect;
                 imageRect.X += itemPad;
                 imageRect.Width -= itemPad * 2;
@@ -816,7 +817,8 @@ namespace ValleTia.StudioAppFramework
                     targetSize.Height = imageRect.Height;
                 }
 
-                Draw.DrawImage(g, image, imageRect, targetSize, cs.Enabled);
+                if (image != null)
+                    Draw.DrawImage(g, image, imageRect, targetSize, cs.Enabled);
 
                 Brush textBrush = cs.Enabled ? ThemeColors.TextBrush : ThemeColors.DisabledTextBrush;
                 if (popup.GalleryTextPosition == GalleryTextPosition.Bottom)

@@ -136,6 +136,12 @@ namespace ValleTia.StudioAppFramework.Tests
 				Idle();
 				Assert.Null(TabInfo(hidden));
 				Assert.Same(tools, TabInfo(format).ContextGroup.Group);
+				// showing the group again rebuilds only the contextual tabs; the others still count
+				var builder = (RibbonBuilder)typeof(RibbonControl).GetField("_ribbonBuilder", Any).GetValue(Ribbon);
+				int minWidth = builder.MinTabsWidth;
+				tools.Visible = false;
+				tools.Visible = true;
+				Assert.Equal(minWidth, builder.MinTabsWidth);
 
 				var changes = new List<string>();
 				EventHandler changed = (s, e) => changes.Add(UIEnvironment.ActiveRibbonTab.Id);
@@ -202,6 +208,22 @@ namespace ValleTia.StudioAppFramework.Tests
 				Resize(size);
 				// (both collapsed needs less width than the ribbon has before it hides)
 				Assert.Equal(new[] { "LL", "LM", "LS", "LC", "MC" }, seen);
+			});
+		}
+
+		[Fact]
+		public void ColumnControlsAfterALargeButtonFrameTheirRow()
+		{
+			App.Do(() =>
+			{
+				CommandBarButton large = Button("J4large"), left = Button("J4left"), right = Button("J4right");
+				RibbonGroup group = Tab("J4c", large, left, right);
+				group.SetControlLayout(left, SmallColumn, SmallColumn, SmallColumn);
+				group.SetControlLayout(right, SmallColumn, SmallColumn, SmallColumn);
+				Idle();
+				List<RibbonItemInfo> items = Ribbon.SelectedTab.Groups[0].ItemsLarge;
+				RibbonItemInfo row = items.Single(i => i.Type == RibbonItemType.Group);
+				Assert.Equal(items.Single(i => i.Control == right).Rect.Right, row.Rect.Right);
 			});
 		}
 
@@ -462,6 +484,22 @@ namespace ValleTia.StudioAppFramework.Tests
 				UIEnvironment.ExecutedCommand -= executed;
 				Assert.Equal(new[] { "J7g6 from J7g", "J7g3 from J7g" }, ran);
 				Assert.Null(Popups.ActivePopup);
+
+				// an item that loses its image is drawn without one
+				foreach (CommandBarControl c in gallery.GalleryControls)
+					c.Image = null;
+				using (var bmp = new Bitmap(Ribbon.Width, Ribbon.Height))
+					Ribbon.DrawToBitmap(bmp, new Rectangle(Point.Empty, Ribbon.Size));
+
+				// a separator on a fresh row starts no empty row, so the last row fits the height
+				var rows = new CommandBarGalleryPopup("J7rows", "Rows") { GalleryItemSize = new Size(32, 32) };
+				rows.GalleryControls.Add(new CommandBarSeparator());
+				rows.GalleryControls.Add(Button("J7row"));
+				using (var control = new GalleryControl(rows, null))
+				{
+					control.Build();
+					Assert.True(control.Items.Last().Rect.Bottom <= control.Height);
+				}
 			});
 		}
 
