@@ -331,8 +331,9 @@ namespace ValleTia.StudioAppFramework {
                     Image image = item.Image;
                     if (image == null)
                         image = CommandBarManager.LargeDefaultImage;
+                    Bitmap blankImage = null;
                     if (image == null)
-                        image = new Bitmap(1, 1);
+                        image = blankImage = new Bitmap(1, 1);
                     Size imageSize = image.Size;
                     if (Metrics.ScaleImages)
                         imageSize = Metrics.AdjustForDpi(imageSize);
@@ -371,6 +372,8 @@ namespace ValleTia.StudioAppFramework {
 
                     // Draw the image itself
                     Draw.DrawImage(g, image, imageRect, imageSize, item.Enabled);
+                    if (blankImage != null)
+                        blankImage.Dispose();
 
                     // Draw text
                     Brush textBrush = item.Enabled ? ThemeColors.TextBrush : ThemeColors.DisabledTextBrush;
@@ -431,6 +434,7 @@ namespace ValleTia.StudioAppFramework {
                                 textRect = new Rectangle(imageRect.Right + padding, imageRect.Top, textWidth, item.Rect.Height - 2);
                             }
                             g.DrawString(item.Text, boldFont, textBrush, textRect, sft);
+                            sft.Dispose();
                             if (hasSubLine) {
                                 textRect = new Rectangle(imageRect.Right + padding, imageRect.Top + lineHeight + 1 + vOffset, textWidth, subLineHeight + 1);
                                 g.DrawString(item.SubText, font, textBrush, textRect, sf);
@@ -439,12 +443,14 @@ namespace ValleTia.StudioAppFramework {
                     }
                 }
             }
-            // Empty text
-            if (_galleryPopup.GalleryControls.Count == 0) {
+            // Empty text, where Build sized the control for it
+            if (_items.Count == 0) {
                 Rectangle rect = ClientRectangle;
                 rect.Inflate(-Metrics.GalleryPadding, -Metrics.GalleryPadding);
                 g.DrawString("(Empty)", ThemeManager.Font, ThemeColors.DisabledTextBrush, rect, sf);
             }
+            sf.Dispose();
+            sfHdr.Dispose();
         }
 
         private GalleryItem ItemFromPoint(int x, int y) {

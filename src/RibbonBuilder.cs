@@ -232,7 +232,10 @@ namespace ValleTia.StudioAppFramework
             // The backstage File tab has no groups, so it is left with an empty group list and no
             // size configurations.
             if (rti.IsBackstageTab)
+            {
+                g.Dispose();
                 return;
+            }
 
             int x = 5;
             foreach (var grp in rti.RibbonTab.Groups)
@@ -272,13 +275,17 @@ namespace ValleTia.StudioAppFramework
             rti.SizeConfigs = new List<RibbonSizeConfiguration>();
 
             var compactingOrder = rti.RibbonTab.GroupCompactingOrder;
-            // With no explicit order given, every shown group is listed three times, in tab order.
-            // That is enough steps to take each group from Large down to Collapsed.
+            // With no explicit order given, every shown group is listed three times, in tab order,
+            // in a list of this build's own. That is enough steps to take each group from Large
+            // down to Collapsed.
             if (compactingOrder.Count == 0)
+            {
+                compactingOrder = new List<RibbonGroup>();
                 for (int i = 0; i < 3; i++) // Three passes through the list
                     foreach (var rg in rti.RibbonTab.Groups)
                         if (groups.ContainsKey(rg))
                             compactingOrder.Add(rg);
+            }
 
             var sizes = new Dictionary<RibbonGroup, RibbonGroupSize>();
             foreach (var rg in rti.RibbonTab.Groups)

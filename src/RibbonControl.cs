@@ -93,7 +93,10 @@ namespace ValleTia.StudioAppFramework
 			if (disposing)
 			{
 				this._animationTimer.Tick -= _animationTimer_Tick;
+				this._animationTimer.Stop();
+				this._animationTimer.Dispose();
 				ABB.Robotics.RobotStudio.Environment.UIEnvironment.ActiveRibbonTabChanged -= UIEnvironmentExt_ActiveRibbonTabChanged;
+				UIEnvironment.ExecutingCommand -= UIEnvironment_ExecutingCommand;
 				StudioAppFramework.ThemeManager.DwmEnabledChanged -= ThemeManager_DwmEnabledChanged;
 			}
 			base.Dispose(disposing);
@@ -134,16 +137,19 @@ namespace ValleTia.StudioAppFramework
 				if (_minimizeButton != null)
 				{
 					_minimizeButton.Click -= _minimizeButton_Click;
+					_minimizeButton.Dispose();
 					_minimizeButton = null;
 				}
 				if (_maximizeButton != null)
 				{
-					_maximizeButton.Click -= _minimizeButton_Click;
+					_maximizeButton.Click -= _maximizeButton_Click;
+					_maximizeButton.Dispose();
 					_maximizeButton = null;
 				}
 				if (_closeButton != null)
 				{
-					_closeButton.Click -= _minimizeButton_Click;
+					_closeButton.Click -= _closeButton_Click;
+					_closeButton.Dispose();
 					_closeButton = null;
 				}
 				_maximizeBitmap = null;
@@ -519,7 +525,8 @@ namespace ValleTia.StudioAppFramework
 				Rectangle ribbonContentRect = ClientRectangle;
 				ribbonContentRect.Y = Metrics.TitleAndRibbonTabHeight;
 				ribbonContentRect.Height -= ribbonContentRect.Y;
-				g.FillRectangle(new SolidBrush(ThemeColors.RibbonBackground), ribbonContentRect);
+				using (Brush backBrush = new SolidBrush(ThemeColors.RibbonBackground))
+					g.FillRectangle(backBrush, ribbonContentRect);
 
 				if (ThemeManager.IsDwmEnabled)
 				{
@@ -530,10 +537,12 @@ namespace ValleTia.StudioAppFramework
 					// rebuild.
 					if (this._captionGradient == null || this._captionGradient.Width != Width && ribbonContentRect.IntersectsWith(e.ClipRectangle))
 					{
+						if (this._captionGradient != null)
+							this._captionGradient.Dispose();
 						this._captionGradient = new Bitmap(Width, ribbonContentRect.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 						using (Graphics hg = Graphics.FromImage(this._captionGradient))
+						using (Brush b1 = new LinearGradientBrush(ribbonContentRect, Color.FromArgb(0, 0, 0, 0), ThemeColors.GlassGradientColor, LinearGradientMode.Vertical))
 						{
-							Brush b1 = new LinearGradientBrush(ribbonContentRect, Color.FromArgb(0, 0, 0, 0), ThemeColors.GlassGradientColor, LinearGradientMode.Vertical);
 							hg.FillRectangle(b1, ribbonContentRect);
 						}
 						// The alpha ramps from 0 to full over the 20 outermost columns on each
@@ -561,7 +570,10 @@ namespace ValleTia.StudioAppFramework
 					bool isActive = (Parent as MainForm).IsActive;
 					Rectangle captionRect = new Rectangle(0, 0, Width, Metrics.TitleAndRibbonTabHeight);
 					if (captionRect.IntersectsWith(e.ClipRectangle))
-						g.FillRectangle(Draw.GetGradientBrush(captionRect, isActive ? ThemeColors.TitleBarBlend : ThemeColors.InactiveTitleBarBlend, new float[] { 0, 1 }), captionRect);
+					{
+						using (Brush captionBrush = Draw.GetGradientBrush(captionRect, isActive ? ThemeColors.TitleBarBlend : ThemeColors.InactiveTitleBarBlend, new float[] { 0, 1 }))
+							g.FillRectangle(captionBrush, captionRect);
+					}
 				}
 
 				Form hostForm = TopLevelControl as Form;

@@ -453,10 +453,10 @@ namespace ValleTia.StudioAppFramework
             get 
             {
                 Rectangle r = _ribbonControl.Controller.GetControlRect(_control);
-                // The controller's rectangle is shifted by the screen position of the ribbon's
-                // Location, so the reported bounds are in screen coordinates as screen readers
-                // expect.
-                r.Offset(_ribbonControl.PointToScreen(_ribbonControl.Location));
+                // The controller's rectangle is in the ribbon's client coordinates; it is shifted
+                // by the screen position of the ribbon's client origin, so the reported bounds are
+                // in screen coordinates as screen readers expect.
+                r.Offset(_ribbonControl.PointToScreen(Point.Empty));
                 return r;
             }
         }

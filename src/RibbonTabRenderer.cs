@@ -124,6 +124,7 @@ namespace ValleTia.StudioAppFramework
                     Brush focusBrush = new LinearGradientBrush(focusRect, Color.FromArgb(251, 223, 158),
                                                                Color.FromArgb(253, 240, 209), LinearGradientMode.Vertical);
                     g.FillRectangle(focusBrush, focusRect);
+                    focusBrush.Dispose();
                 }
             }
 
@@ -136,8 +137,10 @@ namespace ValleTia.StudioAppFramework
                 if (isVS2013Theme)
                     tabRect.Height = tabRect.Height + 1;
                 GraphicsPath tabPath = GetTabPath(tabRect);
-                g.FillPath(new SolidBrush(Color.FromArgb(60, 255, 255, 255)), tabPath);
+                using (Brush hoverBrush = new SolidBrush(Color.FromArgb(60, 255, 255, 255)))
+                    g.FillPath(hoverBrush, tabPath);
                 g.DrawPath(ThemeColors.RibbonTabTrackedBorderPen, tabPath);
+                tabPath.Dispose();
 
                 // Second, narrower and shorter outline inside the first. It gives the hovered tab
                 // an inner highlight.
@@ -145,7 +148,9 @@ namespace ValleTia.StudioAppFramework
                 tabRect.Height -= 2;
                 tabRect.Y += 1;
                 tabPath = GetTabPath(tabRect);
-                g.DrawPath(new Pen(Color.FromArgb(isVS2013Theme ? 100 : 180, 255, 255, 255)), tabPath);
+                using (Pen innerPen = new Pen(Color.FromArgb(isVS2013Theme ? 100 : 180, 255, 255, 255)))
+                    g.DrawPath(innerPen, tabPath);
+                tabPath.Dispose();
             }
 
             // Only the first tab can be the backstage tab.
@@ -192,6 +197,7 @@ namespace ValleTia.StudioAppFramework
                     Brush glareBrush = Draw.GetRadialBrush(glareRect, Color.FromArgb(alpha, 255, 255, 255), Color.FromArgb(0, 255, 255, 255));
                     glareRect.Height = Metrics.RibbonTabAreaHeight / 2;
                     g.FillRectangle(glareBrush, glareRect);
+                    glareBrush.Dispose();
                 }
             }
 
@@ -233,6 +239,8 @@ namespace ValleTia.StudioAppFramework
                     Color[] colors = Draw.GetAnimOverlayColors(tab.FlashAnim, RibbonTabRenderer.NumFlashAnimSteps, ThemeColors.FlashTabBlend, 192);
                     Brush brush = Draw.GetGradientBrush(insetRect, colors, new float[] { 0.0f, 0.5f, 0.5f, 1.0f });
                     g.FillPath(brush, path);
+                    brush.Dispose();
+                    path.Dispose();
                 }
                 // A tab squeezed more than 15 px under its preferred width is left-aligned, so the
                 // start of its text stays readable.
@@ -260,7 +268,10 @@ namespace ValleTia.StudioAppFramework
                     DrawThemeTextExWrapper.DrawText(g, textRect, tab.TextBitmap);
                 }
                 else
-                    g.DrawString(tab.Text, ThemeManager.Font, new SolidBrush(textColor), textRect, sf);
+                {
+                    using (Brush textBrush = new SolidBrush(textColor))
+                        g.DrawString(tab.Text, ThemeManager.Font, textBrush, textRect, sf);
+                }
 
                 if (tabSeparatorPen != null)
                 {
@@ -269,6 +280,7 @@ namespace ValleTia.StudioAppFramework
                     g.DrawLine(tabSeparatorPen, textRect.Right + 3, textRect.Top, textRect.Right + 3, textRect.Bottom);
                 }
             }
+            sf.Dispose();
         }
 
         /// <summary>
@@ -302,13 +314,19 @@ namespace ValleTia.StudioAppFramework
                 Rectangle rect = new Rectangle(xOffset + rgi.Pos, top + 3, rgi.Width, Metrics.RibbonContentAreaHeight - 6);
                 Point p1 = new Point(rect.Right + 2, top);
                 Point p2 = new Point(rect.Right + 2, top + Metrics.RibbonContentAreaHeight);
-                Pen pen = new Pen(Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonGroupSeparatorBlend, new float[] { 0f, 1f }));
-                Pen penShadow = new Pen(Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonGroupSeparatorShadowBlend, new float[] { 0f, 1f }));
+                Brush brush = Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonGroupSeparatorBlend, new float[] { 0f, 1f });
+                Brush brushShadow = Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonGroupSeparatorShadowBlend, new float[] { 0f, 1f });
+                Pen pen = new Pen(brush);
+                Pen penShadow = new Pen(brushShadow);
                 p1.Y += 2;
                 p2.Y -= 2;
                 g.DrawLine(penShadow, p1.X - 1, p1.Y, p2.X - 1, p2.Y);
                 g.DrawLine(penShadow, p1.X + 1, p1.Y, p2.X + 1, p2.Y);
                 g.DrawLine(pen, p1, p2);
+                pen.Dispose();
+                penShadow.Dispose();
+                brush.Dispose();
+                brushShadow.Dispose();
 
                 // group
 
@@ -424,11 +442,17 @@ namespace ValleTia.StudioAppFramework
             // title.
             Point p1 = new Point(rii.Rect.X + 1, Metrics.AdjustForDpi(12));
             Point p2 = new Point(rii.Rect.X + 1, Metrics.RibbonContentAreaHeight - Metrics.RibbonGroupTitleHeight - Metrics.AdjustForDpi(8));
-            Pen pen = new Pen(Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonSeparatorBlend, new float[] { 0f, 0.5f, 1f }));
-            Pen penShadow = new Pen(Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonSeparatorShadowBlend, new float[] { 0f, 0.5f, 1f }));
+            Brush brush = Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonSeparatorBlend, new float[] { 0f, 0.5f, 1f });
+            Brush brushShadow = Draw.GetGradientBrush(p1, p2, ThemeColors.RibbonSeparatorShadowBlend, new float[] { 0f, 0.5f, 1f });
+            Pen pen = new Pen(brush);
+            Pen penShadow = new Pen(brushShadow);
             g.DrawLine(penShadow, p1.X - 1, p1.Y, p2.X - 1, p2.Y);
             g.DrawLine(penShadow, p1.X + 1, p1.Y, p2.X + 1, p2.Y);
             g.DrawLine(pen, p1, p2);
+            pen.Dispose();
+            penShadow.Dispose();
+            brush.Dispose();
+            brushShadow.Dispose();
         }
 
         private static void DrawSmallButtonGroup(Graphics g, RibbonItemInfo rii)
@@ -509,8 +533,10 @@ namespace ValleTia.StudioAppFramework
                 Graphics boxGraphics = g;
                 Pen borderPen = new Pen(isTracked ? Color.FromArgb(85, 119, 163) : Color.FromArgb(171, 193, 222));
                 boxGraphics.DrawRectangle(borderPen, checkBoxRect);
+                borderPen.Dispose();
                 checkBoxRect.Inflate(-1, -1);
-                g.DrawRectangle(new Pen(isTracked ? Color.FromArgb(222, 234, 250) : Color.FromArgb(244, 244, 244)), checkBoxRect);
+                using (Pen innerPen = new Pen(isTracked ? Color.FromArgb(222, 234, 250) : Color.FromArgb(244, 244, 244)))
+                    g.DrawRectangle(innerPen, checkBoxRect);
                 checkBoxRect.Inflate(-1, -1);
                 if (isChecked && isTracked)
                 {
@@ -844,7 +870,8 @@ namespace ValleTia.StudioAppFramework
                 g.FillRectangle(brush, rect);
                 g.DrawRectangle(ThemeColors.InlineGalleryBorderPen, rect);
                 rect.Inflate(-1, -1);
-                g.DrawRectangle(new Pen(Color.FromArgb(60, Color.White)), rect);
+                using (Pen innerPen = new Pen(Color.FromArgb(60, Color.White)))
+                    g.DrawRectangle(innerPen, rect);
                 rect.Inflate(1, 1);
             }
             else
