@@ -71,9 +71,18 @@ namespace ValleTia.StudioAppFramework
 
         internal void RemoveAll()
         {
+            // Each sliding panel is disposed as in RemoveControl, its window's control taken out first.
+            foreach (AutoHideWindowInfo info in _listWindows)
+            {
+                info.SlidingWindow.Controls.Remove(info.Window.Control);
+                info.SlidingWindow.Dispose();
+            }
             _listWindows.Clear();
             _trackedItem = null;
             _needLayout = true;
+            Width = 0;
+            Height = 0;
+            UpdateAreaVisibility();
         }
 
         /// <summary>
@@ -252,12 +261,12 @@ namespace ValleTia.StudioAppFramework
                     switch (Dock)
                     {
                         case DockStyle.Top:
-                            // Tabs hug the strip edge that adjoins the content, leaving a 2 pixel
-                            // margin on the outer side.
-                            rc = new Rectangle(info.Pos, 0, info.Size, Metrics.AutoHideAreaWidth);
+                            // Tabs hug the strip's outer edge, leaving a 2 pixel margin on the side
+                            // that adjoins the content.
+                            rc = new Rectangle(info.Pos, 0, info.Size, Metrics.AutoHideAreaWidth - 2);
                             break;
                         case DockStyle.Bottom:
-                            rc = new Rectangle(info.Pos, 2, info.Size, Metrics.AutoHideAreaWidth);
+                            rc = new Rectangle(info.Pos, 2, info.Size, Metrics.AutoHideAreaWidth - 2);
                             break;
                         case DockStyle.Left:
                             rc = new Rectangle(0, info.Pos, Metrics.AutoHideAreaWidth - 2, info.Size);

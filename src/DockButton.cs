@@ -89,9 +89,12 @@ namespace ValleTia.StudioAppFramework
 				new Color[] { Color.LightGray, Color.Gray } : 
 				new Color[] { Color.White, Color.LightGray };
 
-			g.FillPath(Draw.GetGradientBrush ( ClientRectangle, cols, new float[] { 0, 1 } ), path );
+			Brush brush = Draw.GetGradientBrush ( ClientRectangle, cols, new float[] { 0, 1 } );
+			g.FillPath(brush, path );
+			brush.Dispose();
 
 			g.DrawPath(Pens.Gray, path );
+			path.Dispose();
 
 			if ( _image != null )
 				g.DrawImage ( _image, ( Width - _image.Width ) / 2, ( Height - _image.Height ) / 2 );

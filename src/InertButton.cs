@@ -28,6 +28,7 @@ namespace ValleTia.StudioAppFramework
     bool _popupVisible;
     ToolTip _toolTip;
     string _toolTipText;
+    bool _ownToolTip;
     bool _isTitleBarButton;
     CommandBarPopup _popup;
     #endregion
@@ -151,6 +152,7 @@ namespace ValleTia.StudioAppFramework
       if (text != null && _toolTip == null)
       {
         _toolTip = new ToolTip();
+        _ownToolTip = true;
       }
     }
 
@@ -196,17 +198,22 @@ namespace ValleTia.StudioAppFramework
           // Highlight also shows while the popup is open, so the button stays lit until the menu
           // closes.
           Color[] blend = !_pressed ? ThemeColors.TitleButtonTrackedBlend : ThemeColors.TitleButtonPressedBlend;
-          Pen innerBorderPen = new Pen(Color.FromArgb(80, Color.White));
           Pen outerBorderPen = _pressed ? ThemeColors.TitleButtonPressedOuter : ThemeColors.TitleButtonTrackedOuter;
 
           Rectangle rectInner = _rect;
           rectInner.Inflate(-1, -1);
-          GraphicsPath path = Draw.GetRectPath(rectInner);
-          g.FillPath(Draw.GetGradientBrush(rectInner, blend, new float[] { 0, 0.5f, 0.5f, 1 }), path);
-          g.DrawPath(innerBorderPen, path);
+          using (Pen innerBorderPen = new Pen(Color.FromArgb(80, Color.White)))
+          using (GraphicsPath path = Draw.GetRectPath(rectInner))
+          using (Brush brush = Draw.GetGradientBrush(rectInner, blend, new float[] { 0, 0.5f, 0.5f, 1 }))
+          {
+            g.FillPath(brush, path);
+            g.DrawPath(innerBorderPen, path);
+          }
 
-          path = Draw.GetRectPath(_rect);
-          g.DrawPath(outerBorderPen, path);
+          using (GraphicsPath path = Draw.GetRectPath(_rect))
+          {
+            g.DrawPath(outerBorderPen, path);
+          }
         }
         else
         {
@@ -247,7 +254,8 @@ namespace ValleTia.StudioAppFramework
 
     void parent_MouseMove(object sender, MouseEventArgs e)
     {
-      bool tracked = _rect.Contains(new Point(e.X, e.Y));
+      // A disabled button is never tracked, since a leave while disabled is ignored.
+      bool tracked = _enabled && _rect.Contains(new Point(e.X, e.Y));
       if (tracked != _tracked)
       {
         _tracked = tracked;
@@ -334,6 +342,9 @@ namespace ValleTia.StudioAppFramework
         _parent.MouseDown -= new MouseEventHandler(parent_MouseDown);
         _parent.MouseUp -= new MouseEventHandler(parent_MouseUp);
       }
+      // Only a tooltip made by SetToolTipText is this button's own; a passed one is shared.
+      if (_ownToolTip)
+        _toolTip.Dispose();
     }
 
     internal void ShowPopup(CommandBarPopup popup)

@@ -744,7 +744,10 @@ namespace ValleTia.StudioAppFramework
             if (_activeControl != null && _activeControl.Category != null)
             {
                 r.Y += Metrics.MdiTabHeight;
-                g.FillRectangle(new SolidBrush(ThemeColors.TabActiveBlend.Last()), r);
+                using (Brush brush = new SolidBrush(ThemeColors.TabActiveBlend.Last()))
+                {
+                    g.FillRectangle(brush, r);
+                }
                 g.DrawLine(ThemeColors.BorderPen, 0, Metrics.MdiTabHeight * 2, this.Width, Metrics.MdiTabHeight * 2);
             }
 
@@ -833,15 +836,20 @@ namespace ValleTia.StudioAppFramework
                 blend = altBlend;
             }
             Rectangle tabRect = new Rectangle(ci.TabPos, 2 + yOffs, ci.TabWidth, Metrics.MdiTabHeight - 1);
-            Brush tabBrush = Draw.GetGradientBrush(tabRect, blend, ThemeColors.TabBlendPositions);
             if (ci.TabPath != null)
             {
-                g.FillPath(tabBrush, ci.TabPath);
+                using (Brush tabBrush = Draw.GetGradientBrush(tabRect, blend, ThemeColors.TabBlendPositions))
+                {
+                    g.FillPath(tabBrush, ci.TabPath);
+                }
                 // A semi-transparent white overlay marks the hovered tab. The active tab is not
                 // lightened.
                 if (ci == _trackedTab && !activeTab)
                 {
-                    g.FillPath(new SolidBrush(Color.FromArgb(60, 255, 255, 255)), ci.TabPath);
+                    using (Brush overlay = new SolidBrush(Color.FromArgb(60, 255, 255, 255)))
+                    {
+                        g.FillPath(overlay, ci.TabPath);
+                    }
                 }
                 g.DrawPath(ThemeColors.BorderPen, ci.TabPath);
             }
@@ -852,9 +860,12 @@ namespace ValleTia.StudioAppFramework
             // so the tab appears joined to the content or the child row below it.
             if (activeTab)
             {
-                g.DrawLine(new Pen(blend[blend.Length - 1]),
-                    ci.TabPos - Metrics.MdiTabOffset + 4, yOffs + Metrics.MdiTabHeight,
-                    ci.TabPos + ci.TabWidth - Metrics.MdiTabSpace - 1, yOffs + Metrics.MdiTabHeight);
+                using (Pen pen = new Pen(blend[blend.Length - 1]))
+                {
+                    g.DrawLine(pen,
+                        ci.TabPos - Metrics.MdiTabOffset + 4, yOffs + Metrics.MdiTabHeight,
+                        ci.TabPos + ci.TabWidth - Metrics.MdiTabSpace - 1, yOffs + Metrics.MdiTabHeight);
+                }
             }
             if (activeTab || _trackedTab == ci)
             {
@@ -1061,14 +1072,14 @@ namespace ValleTia.StudioAppFramework
                         {
                             if (newPos == activePos + 1)
                             {
-                                if (e.X < _activeControl.TabPos + mdiChild.TabWidth)
+                                if (e.X + _startOffset < _activeControl.TabPos + mdiChild.TabWidth)
                                 {
                                     doSwitch = false;
                                 }
                             }
                             else if (newPos == activePos - 1)
                             {
-                                if (e.X > mdiChild.TabPos + _activeControl.TabWidth)
+                                if (e.X + _startOffset > mdiChild.TabPos + _activeControl.TabWidth)
                                 {
                                     doSwitch = false;
                                 }
@@ -1170,11 +1181,11 @@ namespace ValleTia.StudioAppFramework
 
         /// <summary>
         /// The tab area is one row high, or two when the active window is in a category, and ends
-        /// at the button area. This requires a non-null active window.
+        /// at the button area. Without an active window it is one row high.
         /// </summary>
         private bool PointInTabArea(Point pt)
         {
-            int height = _activeControl.Category != null ? Metrics.MdiTabHeight * 2 : Metrics.MdiTabHeight;
+            int height = _activeControl?.Category != null ? Metrics.MdiTabHeight * 2 : Metrics.MdiTabHeight;
             if (pt.Y < 0 || pt.Y > height)
             {
                 return false;

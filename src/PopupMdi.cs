@@ -37,6 +37,20 @@ namespace ValleTia.StudioAppFramework
       SetColors();
     }
 
+    /// <summary>
+    /// Unhooks the static events subscribed in the constructor.
+    /// </summary>
+    protected override void Dispose(bool disposing)
+    {
+      if (disposing)
+      {
+        UIEnvironment.ActiveRibbonTabChanged -= new EventHandler(UIEnvironment_ActiveRibbonTabChanged);
+        UIEnvironment.VisualStyle.ThemeChanged -= new EventHandler(VisualStyle_ThemeChanged);
+        UIEnvironment.Windows.Removed -= new EventHandler<WindowCollectionChangedEventArgs>(Windows_Removed);
+      }
+      base.Dispose(disposing);
+    }
+
     private void Windows_Removed(object sender, ABB.Robotics.RobotStudio.Environment.WindowCollectionChangedEventArgs e)
     {
       // The notification bar belongs to one document window and is closed when that window is
@@ -89,6 +103,8 @@ namespace ValleTia.StudioAppFramework
     /// </summary>
     public void ShowNotificationArea(Image image, string text, CommandBarPopup menuPopup, string helpId, DocumentWindow associatedWindow)
     {
+      // A bar already shown is replaced, and its close button released.
+      CloseNotificationArea();
       _notificationArea = new NotificationAreaInfo(image, text, menuPopup, helpId, associatedWindow);
       // The close button is centred vertically in the bar and placed one button size plus spacing
       // from the right edge.
@@ -175,11 +191,11 @@ namespace ValleTia.StudioAppFramework
           if (tabGroup.IsEmpty)
           {
             RemoveTabGroup(tabGroup);
-            // The last group gets focus after an empty group is removed. GetActiveWindow is not
-            // checked for null here, unlike the other branch.
+            // The last group gets focus after an empty group is removed, if it has an active
+            // window with a control.
             if (_listTabGroups.Count > 0)
             {
-              _listTabGroups[_listTabGroups.Count - 1].GetActiveWindow().Control.Focus();
+              _listTabGroups[_listTabGroups.Count - 1].GetActiveWindow()?.Control?.Focus();
             }
           }
           else
@@ -358,7 +374,7 @@ namespace ValleTia.StudioAppFramework
           tabGroup.SetActiveWindow(mci);
           if (focus)
           {
-            mci.Window.Control.Focus();
+            mci.Window.Control?.Focus();
           }
           return;
         }
@@ -525,15 +541,24 @@ namespace ValleTia.StudioAppFramework
         rect.Height = Metrics.NotificationAreaHeight;
         if (_notificationArea.Tracked)
         {
-          g.FillRectangle(Draw.GetControlHighlightBrush(rect, true, false, false, false), rect);
+          using (Brush brush = Draw.GetControlHighlightBrush(rect, true, false, false, false))
+          {
+            g.FillRectangle(brush, rect);
+          }
         }
         else
         {
-          g.FillRectangle(new SolidBrush(Color.FromArgb(255, 255, 225)), rect);
+          using (Brush brush = new SolidBrush(Color.FromArgb(255, 255, 225)))
+          {
+            g.FillRectangle(brush, rect);
+          }
         }
         // Narrowed by one pixel so the right edge of the border lies inside the client area.
         rect.Width--;
-        g.DrawRectangle(new Pen(Color.FromArgb(180, 180, 180)), rect);
+        using (Pen pen = new Pen(Color.FromArgb(180, 180, 180)))
+        {
+          g.DrawRectangle(pen, rect);
+        }
         // The text is indented to leave room for the icon, which is then placed left of the text
         // and centred vertically in the bar.
         rect.X += Metrics.AdjustForDpi(24);

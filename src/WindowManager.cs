@@ -320,7 +320,7 @@ namespace ValleTia.StudioAppFramework
 
 			if (focus)
 			{
-				ctl.Focus();
+				ctl?.Focus();
 			}
 		}
 
@@ -371,10 +371,11 @@ namespace ValleTia.StudioAppFramework
 			if (!UIEnvironment.Windows.Contains(wnd))
 				return;
 
-			// Update Control mapping
-			if (prevControl is object && _controlToWindow.ContainsKey(prevControl))
+			// Update Control mapping; a window that had no control gets its first one here
+			if (prevControl is object ? _controlToWindow.ContainsKey(prevControl) : wnd.Control is object)
 			{
-                _controlToWindow.Remove(prevControl);
+                if (prevControl is object)
+                    _controlToWindow.Remove(prevControl);
                 if (wnd.Control is object)
                 {
                     _controlToWindow.Add(wnd.Control, wnd);

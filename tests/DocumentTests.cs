@@ -121,6 +121,24 @@ namespace ValleTia.StudioAppFramework.Tests
 		}
 
 		[Fact]
+		public void ADocumentAddedWithoutAControlTakesItsFirstControlAndCloses()
+		{
+			App.Do(() =>
+			{
+				var n = new DocumentWindow("J22n", null, "J22n");
+				UIEnvironment.Windows.Add(n);
+				DocumentWindow b = Add("J22b");
+				// closing the last window of a group focuses the active window of the last group left
+				Assert.True(TabMenu(b, Resources.MenuButtonVertTabGroup));
+				b.Close();
+				var box = new TextBox();
+				n.Control = box;
+				Assert.Same(n, WindowManager.WindowFromControl(box));
+				Assert.Same(Group(n), box.Parent);
+			});
+		}
+
+		[Fact]
 		public void GroupedDocumentsShareTheirCategoryTab()
 		{
 			App.Do(() =>

@@ -263,6 +263,21 @@ namespace ValleTia.StudioAppFramework.Tests
 		}
 
 		[Fact]
+		public void J20_RemoveAllLeavesAnEmptyStripOfNoSize()
+		{
+			App.Do(() =>
+			{
+				using (var host = new Panel())
+				{
+					var strip = new AutoHideArea(DockStyle.Left, host);
+					strip.AddControl(new ToolWindow("J20All", new ListBox(), "J20All"), 100);
+					strip.RemoveAll();
+					Assert.Equal(0, strip.Width);
+				}
+			});
+		}
+
+		[Fact]
 		public void J21_WindowsBoundToARibbonTabShowOnlyOnIt()
 		{
 			App.Do(() =>
