@@ -136,7 +136,8 @@ namespace ValleTia.StudioAppFramework
                     }
 
                     // Draw separator line at bottom of item.
-                    g.DrawLine(new Pen(Color.FromArgb(60, ThemeColors.TextColor)), itemRect.X, itemRect.Bottom - 2, itemRect.Right, itemRect.Bottom - 2);
+                    using (Pen pen = new Pen(Color.FromArgb(60, ThemeColors.TextColor)))
+                        g.DrawLine(pen, itemRect.X, itemRect.Bottom - 2, itemRect.Right, itemRect.Bottom - 2);
 
                     // Draw item text.
                     itemRect.Y++;
@@ -190,6 +191,8 @@ namespace ValleTia.StudioAppFramework
                     }
                 }
             }
+
+            format.Dispose();
         }
 
         public void Build()

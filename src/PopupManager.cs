@@ -204,6 +204,7 @@ namespace ValleTia.StudioAppFramework
       if (popup.Width > r.Width)
       {
         // A popup wider than the screen is left at its preferred location.
+        popup.ResumeLayout(true);
         return;
       }
 

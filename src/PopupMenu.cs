@@ -607,7 +607,7 @@ namespace ValleTia.StudioAppFramework
                     // A scroll bar can only reach Maximum - LargeChange + 1 through the user
                     // interface; clamping to this keeps wheel scrolling within the range the thumb
                     // can show.
-                    int scrollMax = _scrollBar.Maximum - _scrollBar.LargeChange;
+                    int scrollMax = _scrollBar.Maximum - _scrollBar.LargeChange + 1;
                     if (newPos > scrollMax)
                         newPos = scrollMax;
                     _scrollBar.Value = newPos;
@@ -1126,7 +1126,10 @@ namespace ValleTia.StudioAppFramework
             {
                 CommandBarCustomControl cbcc = (CommandBarCustomControl)commandBarControl;
                 if (cbcc.Control == null)
+                {
+                    g.Dispose();
                     return consumedGraphicsArea;
+                }
 
                 MenuItem listItem = new MenuItem
                                         {
@@ -1196,9 +1199,15 @@ namespace ValleTia.StudioAppFramework
                     // An item the handler hides, or disables while disabled items are not shown,
                     // is left out and takes no space.
                     if (!_commandBarPopup.ShowDisabledItems && !listItem.Enabled)
+                    {
+                        g.Dispose();
                         return consumedGraphicsArea;
+                    }
                     if (!visible)
+                    {
+                        g.Dispose();
                         return consumedGraphicsArea;
+                    }
 
                     if (btn.KeyboardShortcuts != null)
                     {

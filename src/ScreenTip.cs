@@ -232,9 +232,12 @@ namespace ValleTia.StudioAppFramework
             Color c2 = Color.FromArgb(201, 217, 239);
             Brush backBrush = new LinearGradientBrush(this.ClientRectangle, c1, c2, LinearGradientMode.Vertical);
             g.FillRectangle(backBrush, this.ClientRectangle);
+            backBrush.Dispose();
 
             GraphicsPath path = Draw.GetRectPath(new Rectangle(0, 0, this.Width - 1, this.Height - 1));
-            g.DrawPath(new Pen(Color.FromArgb(118, 118, 118)), path);
+            using (Pen borderPen = new Pen(Color.FromArgb(118, 118, 118)))
+                g.DrawPath(borderPen, path);
+            path.Dispose();
 
             if (_simple)
             {
@@ -242,6 +245,7 @@ namespace ValleTia.StudioAppFramework
                 sf2.LineAlignment = StringAlignment.Center;
                 sf2.Alignment = StringAlignment.Center;
                 g.DrawString(_caption, ThemeManager.Font, ThemeColors.ToolTipTextBrush, this.ClientRectangle, sf2);
+                sf2.Dispose();
             }
             else
             {
@@ -275,7 +279,8 @@ namespace ValleTia.StudioAppFramework
                 if (needDisabledReason || needF1Hint)
                 {
                     int y = _bottomAreaPos;
-                    g.DrawLine(new Pen(Color.FromArgb(158, 187, 221)), 5, y, this.Width - 5, y);
+                    using (Pen linePen = new Pen(Color.FromArgb(158, 187, 221)))
+                        g.DrawLine(linePen, 5, y, this.Width - 5, y);
                     g.DrawLine(Pens.White, 5, y + 1, this.Width - 5, y + 1);
 
                     y += Metrics.AdjustForDpi(6);

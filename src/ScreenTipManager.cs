@@ -77,8 +77,8 @@ namespace ValleTia.StudioAppFramework
         }
 
         /// <summary>
-        /// Forgets the tracked control and stops the pending tip, since Location is relative to the
-        /// old parent.
+        /// Forgets the tracked control or text and stops the pending tip, since Location is relative
+        /// to the old parent.
         /// </summary>
         public void SetParentControl(Control parentControl)
         {
@@ -91,6 +91,7 @@ namespace ValleTia.StudioAppFramework
             }
 
             _trackedControl = null;
+            _trackedText = null;
 
             _timer.Stop();
         }

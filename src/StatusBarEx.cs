@@ -70,6 +70,16 @@ namespace ValleTia.StudioAppFramework
             DoLayout();
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                UIEnvironment.ActiveRibbonTabChanged -= new EventHandler(UIEnvironment_ActiveRibbonTabChanged);
+                DocumentWindow.ActiveDocumentWindowChanged -= new EventHandler(DocumentWindow_ActiveDocumentWindowChanged);
+            }
+            base.Dispose(disposing);
+        }
+
         /// <summary>
         /// Only a real change triggers layout, because the gripper takes 20 pixels from the width
         /// the panes can use.
@@ -282,6 +292,7 @@ namespace ValleTia.StudioAppFramework
                 r.Y++;
 
                 g.DrawString(UIEnvironment.StatusBar.Text, ThemeManager.Font, ThemeColors.StatusBarTextBrush, r, sf);
+                sf.Dispose();
             }
 
             // Draw panes
@@ -301,14 +312,17 @@ namespace ValleTia.StudioAppFramework
                 // control covers that area.
                 if (info.Pane.Control == null && info.Pane.BackColor != Color.Empty)
                 {
-                    g.FillRectangle(new SolidBrush(info.Pane.BackColor), r);
+                    using (SolidBrush backBrush = new SolidBrush(info.Pane.BackColor))
+                        g.FillRectangle(backBrush, r);
 
                     Rectangle fill2 = new Rectangle(r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1);
-                    g.DrawRectangle(new Pen(Color.FromArgb(90, info.Pane.BackColor)), fill2);
+                    using (Pen backPen = new Pen(Color.FromArgb(90, info.Pane.BackColor)))
+                        g.DrawRectangle(backPen, fill2);
                 }
 
                 if (info.Pane.ShowBorder)
-                    g.DrawRectangle(new Pen(Color.FromArgb(140, ThemeColors.BorderPen.Color)), r);
+                    using (Pen borderPen = new Pen(Color.FromArgb(140, ThemeColors.BorderPen.Color)))
+                        g.DrawRectangle(borderPen, r);
 
                 if (info.Pane.Control == null && info.Pane.Text != null)
                 {
@@ -325,6 +339,9 @@ namespace ValleTia.StudioAppFramework
                     sf.LineAlignment = StringAlignment.Center;
 
                     g.DrawString(info.Pane.Text, ThemeManager.Font, gradientBrush, r, sf);
+                    sf.Dispose();
+                    if (info.Pane.ForeColor != Color.Empty)
+                        gradientBrush.Dispose();
                 }
 
                 // A two-pixel separator at each pane's left edge: shadow line first, highlight one
@@ -355,6 +372,7 @@ namespace ValleTia.StudioAppFramework
             DrawGripperRect(g, x, y + 8, brush);
             DrawGripperRect(g, x + 4, y + 8, brush);
             DrawGripperRect(g, x + 8, y + 8, brush);
+            brush.Dispose();
         }
 
         private void DrawGripperRect(Graphics g, int x, int y, SolidBrush brush)

@@ -502,17 +502,27 @@ namespace ValleTia.StudioAppFramework
 						int butY = item.Y + ((int) Metrics.ToolBarHeight / 2) - 2;
 						int butX = item.X + item.Width - ((int) Metrics.SplitButtonWidth / 2);
 
-						Draw.DrawDownArrow ( g, butX, butY, new Pen (textColor) );
+						using (Pen arrowPen = new Pen (textColor))
+							Draw.DrawDownArrow ( g, butX, butY, arrowPen );
 					}
 
 					if (item.SeparatorAfter)
 					{
 						// The divider is drawn 2 pixels past the item, inside the gap DoLayout
 						// reserved with ToolBarSeparatorWidth. Its shadow line is drawn 1 pixel to
-						// the right.
-						int posSep = item.X + item.Width + 2;
-						g.DrawLine (ThemeColors.SeparatorPen, posSep, item.Y + 5, posSep, (int) Metrics.ToolBarHeight - 6);
-						g.DrawLine (ThemeColors.SeparatorShadowPen, posSep + 1, item.Y + 6, posSep + 1, (int) Metrics.ToolBarHeight - 5);
+						// the right, or below in a vertical bar.
+						if (_horizontal)
+						{
+							int posSep = item.X + item.Width + 2;
+							g.DrawLine (ThemeColors.SeparatorPen, posSep, item.Y + 5, posSep, (int) Metrics.ToolBarHeight - 6);
+							g.DrawLine (ThemeColors.SeparatorShadowPen, posSep + 1, item.Y + 6, posSep + 1, (int) Metrics.ToolBarHeight - 5);
+						}
+						else
+						{
+							int posSep = item.Y + (int) Metrics.ToolBarHeight + 2;
+							g.DrawLine (ThemeColors.SeparatorPen, 5, posSep, Width - 6, posSep);
+							g.DrawLine (ThemeColors.SeparatorShadowPen, 6, posSep + 1, Width - 5, posSep + 1);
+						}
 					}
 				}
 			}
@@ -671,9 +681,9 @@ namespace ValleTia.StudioAppFramework
 				{
 					CommandBarButton cmdButton = _trackedControl as CommandBarButton;
 
-					if (cmdButton != null)
+					if (cmdButton != null && _trackedItem.Enabled)
 					{
-						// Arms the button. OnMouseUp runs it only if released over the same
+						// Arms an enabled button. OnMouseUp runs it only if released over the same
 						// control.
 						_pressedControl = _trackedControl;
 
@@ -726,11 +736,11 @@ namespace ValleTia.StudioAppFramework
 				if (cmdButton != null)
 				{
 					// A button disabled by the manager is ignored on release.
-					if (CommandBarManager.Instance.IsDisabled(cmdButton))
-						return;
-
-					await EventDispatcher.RaiseExecuteCommandAsync(cmdButton);
-					UpdateCommandUI();
+					if (!CommandBarManager.Instance.IsDisabled(cmdButton))
+					{
+						await EventDispatcher.RaiseExecuteCommandAsync(cmdButton);
+						UpdateCommandUI();
+					}
 				}
 			}
 
@@ -824,6 +834,12 @@ namespace ValleTia.StudioAppFramework
 							Invalidate();
 						}
 					}
+				}
+				// Other items are enabled, as a layout leaves them, once the bar is enabled again.
+				else if (!item.Enabled)
+				{
+					item.Enabled = true;
+					Invalidate ( );
 				}
 			}
 		}

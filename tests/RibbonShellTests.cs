@@ -149,6 +149,49 @@ namespace ValleTia.StudioAppFramework.Tests
 		}
 
 		[Fact]
+		public void J12_AToolBarReEnabledDrawsItsItemsEnabledAndAVerticalOneDividesInTheGap()
+		{
+			App.Do(() =>
+			{
+				var bar = new CommandBar("J12bar");
+				int ran = 0;
+				var off = new CommandBarButton("J12off", "Off");
+				off.ExecuteCommand += (s, e) => ran++;
+				bar.Controls.Add(new CommandBarHeader("Head"));
+				bar.Controls.Add(off);
+				bar.Controls.Add(new CommandBarSeparator());
+				bar.Controls.Add(new CommandBarButton("J12on", "On") { DefaultEnabled = true });
+				using (var toolBar = (ToolBar)CommandBarManager.Instance.CreateStandAloneToolBar(bar))
+				{
+					bar.Enabled = false;
+					CommandBarManager.Instance.UpdateUI();
+					bar.Enabled = true;
+					CommandBarManager.Instance.UpdateUI();
+					Assert.True(toolBar.Items[0].Enabled);
+
+					// a disabled button does not run when clicked
+					App.Click(toolBar, new Point(toolBar.Items[1].X + 5, 10));
+					Assert.Equal(0, ran);
+
+					// vertically the divider lies in the gap below its item, across the bar
+					toolBar.Size = new Size(60, 200);
+					toolBar.GradientBackground = false;
+					toolBar.Horizontal = false;
+					using (var bmp = new Bitmap(60, 200))
+					{
+						using (Graphics g = Graphics.FromImage(bmp))
+						{
+							g.Clear(Color.White);
+							typeof(Control).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(toolBar, new object[] { new PaintEventArgs(g, toolBar.ClientRectangle) });
+						}
+						int gap = toolBar.Items[1].Y + Metrics.ToolBarHeight;
+						Assert.Contains(Enumerable.Range(gap, Metrics.ToolBarSeparatorWidth), y => bmp.GetPixel(30, y).ToArgb() != Color.White.ToArgb());
+					}
+				}
+			});
+		}
+
+		[Fact]
 		public void J13_AltShowsTabKeytipsALetterOpensTheTabAndAnotherRunsItsControl()
 		{
 			App.Do(() =>
