@@ -207,7 +207,10 @@ namespace ValleTia.StudioAppFramework
 
       //main gradient background
       Rectangle tabAreaRect = new Rectangle(0, 0, tabAreaWidth, this.Height);
-      g.FillRectangle(Draw.GetGradientBrush(tabAreaRect, ThemeColors.BackstageTabAreaBlend, new float[] { 0, 1 }), tabAreaRect);
+      using (Brush tabAreaBrush = Draw.GetGradientBrush(tabAreaRect, ThemeColors.BackstageTabAreaBlend, new float[] { 0, 1 }))
+      {
+        g.FillRectangle(tabAreaBrush, tabAreaRect);
+      }
 
       //tab area border glow
       Color c = ThemeColors.BorderPen.Color;
@@ -218,15 +221,20 @@ namespace ValleTia.StudioAppFramework
       tabShadowRect.X++;
       tabShadowRect.Width--;
       g.FillRectangle(b, tabShadowRect);
+      b.Dispose();
 
       //border line on right side
-      g.DrawLine(new Pen(Color.FromArgb(0x96, c)), tabAreaWidth - 1, 0, tabAreaWidth - 1, this.Height);
+      using (Pen borderPen = new Pen(Color.FromArgb(0x96, c)))
+      {
+        g.DrawLine(borderPen, tabAreaWidth - 1, 0, tabAreaWidth - 1, this.Height);
+      }
 
       // the blue stripe at the top
       c = ThemeColors.BackstageRibbonTabBlend[2];
       Rectangle stripeRect = new Rectangle(0, 0, this.Width, 3);
       b = new LinearGradientBrush(stripeRect, Color.FromArgb(0xff, c), Color.FromArgb(0x00, c), LinearGradientMode.Horizontal);
       g.FillRectangle(b, stripeRect);
+      b.Dispose();
 
       g.SmoothingMode = SmoothingMode.AntiAlias;
 
@@ -237,7 +245,10 @@ namespace ValleTia.StudioAppFramework
         int h = _selectedItem.Height;
 
         Rectangle tabOverlay = new Rectangle(0, y, tabAreaWidth - 1, h);
-        g.FillRectangle(Draw.GetGradientBrush(tabOverlay, ThemeColors.BackstageRibbonTabBlend, new float[] { 0, 0.5f, 1 }), tabOverlay);
+        using (Brush overlayBrush = Draw.GetGradientBrush(tabOverlay, ThemeColors.BackstageRibbonTabBlend, new float[] { 0, 0.5f, 1 }))
+        {
+          g.FillRectangle(overlayBrush, tabOverlay);
+        }
         g.DrawLine(ThemeColors.BackstageRibbonTabBorderPen, 0, y, tabAreaWidth - 1, y);
         g.DrawLine(ThemeColors.BackstageRibbonTabBorderPen, 0, y + h, tabAreaWidth - 1, y + h);
         y += h / 2;
@@ -289,9 +300,15 @@ namespace ValleTia.StudioAppFramework
             Rectangle itemRect = new Rectangle(0, bi.Pos, Metrics.BackstageTabAreaWidth, bi.Height);
             if (isInVs10)
             {
-              g.FillRectangle(new SolidBrush(Color.FromArgb(20, Color.White)), itemRect);
+              using (Brush glowBrush = new SolidBrush(Color.FromArgb(20, Color.White)))
+              {
+                g.FillRectangle(glowBrush, itemRect);
+              }
             }
-            g.FillRectangle(new SolidBrush(Color.FromArgb(isInVs10 ? 50 : 15, ThemeColors.BackstageRibbonTabBorderPen.Color)), itemRect);
+            using (Brush trackBrush = new SolidBrush(Color.FromArgb(isInVs10 ? 50 : 15, ThemeColors.BackstageRibbonTabBorderPen.Color)))
+            {
+              g.FillRectangle(trackBrush, itemRect);
+            }
             g.DrawLine(ThemeColors.BackstageRibbonTabBorderPen, 0, bi.Pos, tabAreaWidth, bi.Pos);
             g.DrawLine(ThemeColors.BackstageRibbonTabBorderPen, 0, bi.Pos + bi.Height, tabAreaWidth, bi.Pos + bi.Height);
           }
@@ -303,10 +320,17 @@ namespace ValleTia.StudioAppFramework
             GraphicsPath trackPath = Draw.GetRectPath(itemRect);
             if (isInVs10)
             {
-              g.FillPath(new SolidBrush(Color.FromArgb(20, Color.White)), trackPath);
+              using (Brush glowBrush = new SolidBrush(Color.FromArgb(20, Color.White)))
+              {
+                g.FillPath(glowBrush, trackPath);
+              }
             }
-            g.FillPath(new SolidBrush(Color.FromArgb(isInVs10 ? 50 : 15, ThemeColors.BackstageRibbonTabBorderPen.Color)), trackPath);
+            using (Brush trackBrush = new SolidBrush(Color.FromArgb(isInVs10 ? 50 : 15, ThemeColors.BackstageRibbonTabBorderPen.Color)))
+            {
+              g.FillPath(trackBrush, trackPath);
+            }
             g.DrawPath(ThemeColors.BackstageRibbonTabBorderPen, trackPath);
+            trackPath.Dispose();
           }
         }
 
@@ -323,6 +347,7 @@ namespace ValleTia.StudioAppFramework
         }
         g.DrawString(bi.Text, bi.IsTab ? bigFont : ThemeManager.Font, textBrush, textRect, _sf);
       }
+      bigFont.Dispose();
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
@@ -438,9 +463,9 @@ namespace ValleTia.StudioAppFramework
 
     protected override bool IsInputKey(Keys keyData)
     {
-      // Up and Down are claimed as input keys; otherwise the framework uses them to move focus and
-      // they never reach OnKeyDown.
-      if (keyData == Keys.Up || keyData == Keys.Down)
+      // Up, Down and Tab are claimed as input keys; otherwise the framework uses them to move
+      // focus and they never reach OnKeyDown.
+      if (keyData == Keys.Up || keyData == Keys.Down || keyData == Keys.Tab)
       {
         return true;
       }

@@ -91,11 +91,13 @@ namespace ValleTia.StudioAppFramework
 			g.DrawLine(p, 1, 5, 5, 5);
 			g.DrawLine(p, 2, 6, 4, 6);
 			g.DrawLine(p, 3, 6, 3, 7);
+			p.Dispose();
 
 			p = new Pen(Color.FromArgb(160, 255, 255, 255));
 			g.DrawLine(p, 0, 1, 6, 1);
 			g.DrawLine(p, 0, 5, 3, 8);
 			g.DrawLine(p, 6, 5, 3, 8);
+			p.Dispose();
 
 			g.Dispose();
 
@@ -236,8 +238,11 @@ namespace ValleTia.StudioAppFramework
 			{
 				GraphicsPath p = GetRectPath(hlRect);
 
-				g.FillPath(GetControlHighlightBrush(hlRect, isTracked, isChecked,
-					isPressed, isActivePopup), p);
+				using (Brush b = GetControlHighlightBrush(hlRect, isTracked, isChecked,
+					isPressed, isActivePopup))
+				{
+					g.FillPath(b, p);
+				}
 
 				Color c;
 				if(isActivePopup)
@@ -257,7 +262,11 @@ namespace ValleTia.StudioAppFramework
 					c = Color.FromArgb(244, 208, 83);
 				}
 
-				g.DrawPath(new Pen(c), p);
+				using (Pen pen = new Pen(c))
+				{
+					g.DrawPath(pen, p);
+				}
+				p.Dispose();
 			}
 		}
 
@@ -620,6 +629,7 @@ namespace ValleTia.StudioAppFramework
 			rect.Height += 1;
 
 			g.FillRectangle(brush, rect);
+			brush.Dispose();
 
 			// The text is clipped to maxTextWidth starting 8 pixels in, and overflow is shown as
 			// an ellipsis. A width of 0 or less draws no caption.
@@ -779,7 +789,7 @@ namespace ValleTia.StudioAppFramework
 				{
 					// LParam carries screen coordinates, so offsetX is the grab point relative to
 					// the window's left edge.
-					Point p = new Point(m.LParam.ToInt32());
+					Point p = new Point((int)m.LParam.ToInt64());
 
 					// note: this leveraging of WM_NCMOUSEMOVE really only works for the
 					// top borders of borderless floating windows...

@@ -184,7 +184,7 @@ namespace ValleTia.StudioAppFramework
 
 				// Get a HFONT to the font
 				IntPtr hFont = font.ToHfont();
-				SelectObject(_memoryHdc, hFont);
+				IntPtr oldFont = SelectObject(_memoryHdc, hFont);
 
 				// See if visual styles are enabled
 				bool visualStylesEnabled = VisualStyleRenderer.IsSupported;
@@ -209,7 +209,8 @@ namespace ValleTia.StudioAppFramework
 					DrawThemeTextEx(vr.Handle, _memoryHdc, 0, 0, text, -1, (int)flags, ref rect, ref options);
 				}
 
-				// Clean up
+				// Clean up: the font is selected out first, as a selected font cannot be deleted.
+				SelectObject(_memoryHdc, oldFont);
 				DeleteObject(hFont);
 				graphics.ReleaseHdc(hdc);
 
@@ -217,13 +218,14 @@ namespace ValleTia.StudioAppFramework
 				if (visualStylesEnabled == false)
 				{
 					using (Graphics memoryGraphics = Graphics.FromHdc(_memoryHdc))
+					using (SolidBrush brush = new SolidBrush(color))
+					using (StringFormat format = new StringFormat() { Alignment = StringAlignment.Center,
+						LineAlignment = StringAlignment.Center })
 					{
 						// Ampersands are removed because DrawString does not treat them as
 						// mnemonic markers.
-						memoryGraphics.DrawString(text.Replace("&", ""), font, new SolidBrush(color),
-							new RectangleF(0, 0, size.Width, size.Height),
-							new StringFormat() { Alignment = StringAlignment.Center,
-								LineAlignment = StringAlignment.Center });
+						memoryGraphics.DrawString(text.Replace("&", ""), font, brush,
+							new RectangleF(0, 0, size.Width, size.Height), format);
 					}
 				}
 			}
@@ -243,20 +245,21 @@ namespace ValleTia.StudioAppFramework
 
 			/// <summary>
 			/// Only native handles are released, so the finalizer path does the same work as
-			/// Dispose.
+			/// Dispose. The memory DC goes first: the DIB is selected into it and cannot be
+			/// deleted before.
 			/// </summary>
 			private void Dispose(bool disposing)
 			{
-				if (_hDib != IntPtr.Zero)
-				{
-					DeleteObject(_hDib);
-					_hDib = IntPtr.Zero;
-				}
-
 				if (_memoryHdc != IntPtr.Zero)
 				{
 					DeleteDC(_memoryHdc);
 					_memoryHdc = IntPtr.Zero;
+				}
+
+				if (_hDib != IntPtr.Zero)
+				{
+					DeleteObject(_hDib);
+					_hDib = IntPtr.Zero;
 				}
 			}
 		}

@@ -28,6 +28,7 @@ namespace ValleTia.StudioAppFramework {
             Rectangle rect = this.ClientRectangle;
             var gradient = new LinearGradientBrush(rect, Color.FromArgb(220, 220, 220), Color.White, LinearGradientMode.Vertical);
             g.FillRectangle(gradient, rect);
+            gradient.Dispose();
             // A 100x20 client area gives a 92x16 text box at (4, 0), which lifts the text by 2 px.
             rect.Inflate(-4, -2);
             rect.Y -= 2;
@@ -35,6 +36,7 @@ namespace ValleTia.StudioAppFramework {
             format.LineAlignment = StringAlignment.Center;
             format.Alignment = StringAlignment.Near;
             g.DrawString(this.Text, this.Font, ThemeColors.TextBrush, rect, format);
+            format.Dispose();
         }
     }
 }

@@ -281,8 +281,11 @@ namespace ValleTia.StudioAppFramework
 				int frameBorderHeight = FrameBorderSize.Height;
 				int captionAndRibbonTabHeight = Metrics.TitleAndRibbonTabHeight;
 
-				e.Graphics.FillRectangle(new SolidBrush(ThemeColors.RibbonBackground),
-										 new Rectangle(outer.Width - menuWidth, captionAndRibbonTabHeight + frameBorderHeight + 4, menuWidth, outer.Height - captionAndRibbonTabHeight - frameBorderHeight*2 - 4));
+				using (Brush brush = new SolidBrush(ThemeColors.RibbonBackground))
+				{
+					e.Graphics.FillRectangle(brush,
+											 new Rectangle(outer.Width - menuWidth, captionAndRibbonTabHeight + frameBorderHeight + 4, menuWidth, outer.Height - captionAndRibbonTabHeight - frameBorderHeight*2 - 4));
+				}
 			}
 		}
 
@@ -597,9 +600,11 @@ namespace ValleTia.StudioAppFramework
 				Brush brush = new SolidBrush(IsActive ? ThemeColors.TitleBarBlend[1] : ThemeColors.InactiveTitleBarBlend[1]);
 				g.FillRectangle(brush, 0, 0, width, outerHeight);
 				g.FillRectangle(brush, outerWidth - width, 0, width, outerHeight);
+				brush.Dispose();
 
 				brush = new SolidBrush(ThemeColors.StatusBarBlend[1]);
 				g.FillRectangle(brush, 0, outerHeight - height, outerWidth, height);
+				brush.Dispose();
 
 
 				Rectangle recta = new Rectangle(0, 0, DesktopBounds.Width - 2, Metrics.TitleBarHeight);
@@ -610,6 +615,7 @@ namespace ValleTia.StudioAppFramework
 
 				recta.X = outerWidth - width;
 				g.FillRectangle(lb, recta);
+				lb.Dispose();
 
 
 				int statusBarHeight = Metrics.StatusBarHeight + 1;
@@ -619,11 +625,13 @@ namespace ValleTia.StudioAppFramework
 				g.FillRectangle(lb, recta);
 				recta.X = outerWidth - width;
 				g.FillRectangle(lb, recta);
+				lb.Dispose();
 
 	
 				Rectangle mRect = new Rectangle(0, 0, rect.Width - 1, rect.Height - 1);
 				System.Drawing.Drawing2D.GraphicsPath path = Draw.GetRectPath(mRect);
 				g.DrawPath(ThemeColors.MainFormBorderPen, path);
+				path.Dispose();
 
 				if (dispose)
 				{

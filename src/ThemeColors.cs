@@ -1097,7 +1097,7 @@ namespace ValleTia.StudioAppFramework
                 else if (field.FieldType == typeof(Pen))
                 {
                     var pen = (Pen)field.GetValue(null);
-                    var newPen = new Pen(pen.Color);
+                    var newPen = new Pen(AdjustColor(pen.Color, hue, sat));
                     field.SetValue(null, newPen);
                 }
             }

@@ -21,6 +21,7 @@ namespace ValleTia.StudioAppFramework
 			_font = new Font("Segoe UI", 8f * Metrics.CustomScaleFactor);
 			if (_font.FontFamily.Name != "Segoe UI")
 			{
+				_font.Dispose();
 				_font = new Font("Tahoma", 8f * Metrics.CustomScaleFactor);
 			}
 
