@@ -71,18 +71,13 @@ namespace ValleTia.StudioAppFramework
 
         internal void RemoveAll()
         {
-            // Each sliding panel is disposed as in RemoveControl, its window's control taken out first.
-            foreach (AutoHideWindowInfo info in _listWindows)
-            {
-                info.SlidingWindow.Controls.Remove(info.Window.Control);
-                info.SlidingWindow.Dispose();
-            }
+            // Each window goes through RemoveControl, which disposes its sliding panel and leaves
+            // the emptied strip with no size.
+            foreach (AutoHideWindowInfo info in _listWindows.ToArray())
+                RemoveControl(info.Window);
             _listWindows.Clear();
             _trackedItem = null;
             _needLayout = true;
-            Width = 0;
-            Height = 0;
-            UpdateAreaVisibility();
         }
 
         /// <summary>
