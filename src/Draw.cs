@@ -765,27 +765,27 @@ namespace ValleTia.StudioAppFramework
 
 		protected override void WndProc(ref Message m)
 		{
-			if(m.Msg == (int)Win32.WM.NCLBUTTONDOWN)
+			if(m.Msg == Win32.WM.NCLBUTTONDOWN)
 			{
 				// Caption presses are swallowed so the system's own move loop never starts.
 				// Dragging is done through DragOperation instead.
-				if(m.WParam.ToInt32() == (int)Win32.HT.CAPTION)
+				if(m.WParam.ToInt32() == Win32.HT.CAPTION)
 				{
 					_ncLButtonDown = true;
 					return;
 				}
 			}
-			else if(m.Msg == (int)Win32.WM.NCLBUTTONUP)
+			else if(m.Msg == Win32.WM.NCLBUTTONUP)
 			{
-				if(m.WParam.ToInt32() == (int)Win32.HT.CAPTION)
+				if(m.WParam.ToInt32() == Win32.HT.CAPTION)
 				{
 					_ncLButtonDown = false;
 					return;
 				}
 			}
-			else if(m.Msg == (int)Win32.WM.NCMOUSEMOVE)
+			else if(m.Msg == Win32.WM.NCMOUSEMOVE)
 			{
-				if(m.WParam.ToInt32() == (int)Win32.HT.CAPTION && _ncLButtonDown)
+				if(m.WParam.ToInt32() == Win32.HT.CAPTION && _ncLButtonDown)
 				{
 					// LParam carries screen coordinates, so offsetX is the grab point relative to
 					// the window's left edge.
@@ -813,9 +813,9 @@ namespace ValleTia.StudioAppFramework
 					return;
 				}
 			}
-			else if(m.Msg == (int)Win32.WM.NCLBUTTONDBLCLK)
+			else if(m.Msg == Win32.WM.NCLBUTTONDBLCLK)
 			{
-				if(m.WParam.ToInt32() == (int)Win32.HT.CAPTION)
+				if(m.WParam.ToInt32() == Win32.HT.CAPTION)
 				{
 					// This goes through WindowManager.DockArea rather than the _dockArea given in
 					// the constructor.
