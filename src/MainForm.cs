@@ -319,7 +319,7 @@ namespace ValleTia.StudioAppFramework
 
 			if (ThemeManager.IsDwmEnabled)
 			{
-				Win32.MARGINS margins = new Win32.MARGINS(0, (int)Metrics.TitleAndRibbonTabHeight, 0, 0);
+				Win32.MARGINS margins = new Win32.MARGINS(0, Metrics.TitleAndRibbonTabHeight, 0, 0);
 				Win32.DwmExtendFrameIntoClientArea(Handle, ref margins);
 			}
 			else
@@ -337,9 +337,8 @@ namespace ValleTia.StudioAppFramework
 
 		protected override void WndProc(ref Message m)
 		{
-			if (m.Msg == 0x001C)
+			if (m.Msg == Win32.WM.ACTIVATEAPP)
 			{
-				// WM_ACTIVATEAPP
 				if (_ribbon != null)
 				{
 					if (_ribbon.KeytipHandler != null)
