@@ -271,8 +271,7 @@ namespace ValleTia.StudioAppFramework
 		{
 			if (ThemeManager.IsDwmEnabled && !_compactMode)
 			{
-				Win32.RECT outer;
-				outer = new Win32.RECT();
+				Win32.RECT outer = new Win32.RECT();
 				Win32.GetWindowRect(Handle, ref outer);
 
 				// Fills a 400 pixel strip at the right edge below the title and ribbon tabs with
@@ -365,9 +364,8 @@ namespace ValleTia.StudioAppFramework
 				base.WndProc(ref m);
 
 				int offset = SystemInformation.CaptionHeight + FrameBorderSize.Height;
-				IntPtr wParam = m.WParam;
 
-				if (wParam.ToInt64() != 0)
+				if (m.WParam.ToInt64() != 0)
 				{
 					// NCCALCSIZE_PARAMS
 					Win32.NCCALCSIZE_PARAMS nc = (Win32.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(m.LParam, typeof(Win32.NCCALCSIZE_PARAMS));
@@ -396,7 +394,6 @@ namespace ValleTia.StudioAppFramework
 				// Screen coordinates are signed 16-bit values so positions on monitors left of or
 				// above the primary stay negative.
 				short x = (short)(lParam.ToInt64() & UInt16.MaxValue);
-				lParam = m.LParam;
 				short y = (short)((lParam.ToInt64() >> 0x10) & UInt16.MaxValue);
 
 				if (ThemeManager.IsDwmEnabled)
@@ -454,8 +451,7 @@ namespace ValleTia.StudioAppFramework
 			}
 			else if(m.Msg == Win32.WM_NCACTIVATE)
 			{
-				IntPtr wParam = m.WParam;
-				_active = wParam.ToInt32()!=0;
+				_active = m.WParam.ToInt32()!=0;
 
 				//Dismiss keytips when deactivated
 				if (_ribbon != null && _ribbon.KeytipHandler != null && !_active)
@@ -567,8 +563,7 @@ namespace ValleTia.StudioAppFramework
 
 			try
 			{
-				Win32.RECT outer;
-				outer = new Win32.RECT();
+				Win32.RECT outer = new Win32.RECT();
 				Win32.GetWindowRect(Handle, ref outer);
 
 				Rectangle rect = new Rectangle(0, 0, outer.Width, outer.Height);
