@@ -571,19 +571,19 @@ namespace ValleTia.StudioAppFramework
 				if ((rect.Width == 0) || (rect.Height == 0))
 					return;
 
-				IntPtr ptr = Win32.GetDCEx(Handle, hRgn, 0x9b);
-				bool dispose = true;
+				IntPtr hdc = Win32.GetDCEx(Handle, hRgn, 0x9b);
+				bool buffered = true;
 
 				// If a clipped DC cannot be had, the whole window DC is used and drawn without a
 				// buffer.
-				if (ptr.ToInt64() == 0)
+				if (hdc.ToInt64() == 0)
 				{
-					ptr = Win32.GetWindowDC(Handle);
-					dispose = false;
+					hdc = Win32.GetWindowDC(Handle);
+					buffered = false;
 				}
 
-				BufferedGraphics buf = dispose ? BufferedGraphicsManager.Current.Allocate(ptr, rect) : null;
-				Graphics g = dispose ? buf.Graphics : Graphics.FromHdc(ptr);
+				BufferedGraphics buf = buffered ? BufferedGraphicsManager.Current.Allocate(hdc, rect) : null;
+				Graphics g = buffered ? buf.Graphics : Graphics.FromHdc(hdc);
 
 				int width = FrameBorderSize.Width;
 				int height = FrameBorderSize.Height;
@@ -627,7 +627,7 @@ namespace ValleTia.StudioAppFramework
 				g.DrawPath(ThemeColors.MainFormBorderPen, path);
 				path.Dispose();
 
-				if (dispose)
+				if (buffered)
 				{
 					buf.Render();
 					buf.Dispose();
@@ -635,7 +635,7 @@ namespace ValleTia.StudioAppFramework
 				else
 					g.Dispose();
 
-				Win32.ReleaseDC(Handle, ptr);
+				Win32.ReleaseDC(Handle, hdc);
 			}
 			catch
 			{
