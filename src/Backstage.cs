@@ -58,8 +58,7 @@ namespace ValleTia.StudioAppFramework
       // SingleOrDefault throws if two items point at the same control; after a rebuild each item
       // wraps a distinct menu control, so at most one matches. With no match the selection becomes
       // null and no tab is highlighted.
-      BackstageItem newSelectedItem = _items.SingleOrDefault(item => UIEnvironment.ApplicationMenu.ActiveBackstageControl == item.Control);
-      _selectedItem = newSelectedItem;
+      _selectedItem = _items.SingleOrDefault(item => UIEnvironment.ApplicationMenu.ActiveBackstageControl == item.Control);
       _focusedItem = null; //remove focus after tab change
       // One pixel wider than the tab area so the arrow drawn at the selected tab, which reaches
       // one pixel past the area's edge, is repainted too.
