@@ -380,11 +380,11 @@ namespace ValleTia.StudioAppFramework
 				else
 				{
 					// RECT
-					Win32.RECT NC = (Win32.RECT)Marshal.PtrToStructure(m.LParam, typeof(Win32.RECT));
-					NC.top -= offset;
+					Win32.RECT clientRect = (Win32.RECT)Marshal.PtrToStructure(m.LParam, typeof(Win32.RECT));
+					clientRect.top -= offset;
 					if (WindowState == FormWindowState.Maximized)
-						NC.bottom--;
-					Marshal.StructureToPtr(NC, m.LParam, false);
+						clientRect.bottom--;
+					Marshal.StructureToPtr(clientRect, m.LParam, false);
 					m.Result = (IntPtr)0;
 				}
 			}
@@ -601,25 +601,25 @@ namespace ValleTia.StudioAppFramework
 				brush.Dispose();
 
 
-				Rectangle recta = new Rectangle(0, 0, DesktopBounds.Width - 2, Metrics.TitleBarHeight);
+				Rectangle borderRect = new Rectangle(0, 0, DesktopBounds.Width - 2, Metrics.TitleBarHeight);
 
-				Brush lb = Draw.GetGradientBrush(recta, IsActive ? ThemeColors.TitleBarBlend : ThemeColors.InactiveTitleBarBlend, new float[] { 0, 1 });
-				recta.Width = width;
-				g.FillRectangle(lb, recta);
+				Brush gradientBrush = Draw.GetGradientBrush(borderRect, IsActive ? ThemeColors.TitleBarBlend : ThemeColors.InactiveTitleBarBlend, new float[] { 0, 1 });
+				borderRect.Width = width;
+				g.FillRectangle(gradientBrush, borderRect);
 
-				recta.X = outerWidth - width;
-				g.FillRectangle(lb, recta);
-				lb.Dispose();
+				borderRect.X = outerWidth - width;
+				g.FillRectangle(gradientBrush, borderRect);
+				gradientBrush.Dispose();
 
 
 				int statusBarHeight = Metrics.StatusBarHeight + 1;
-				recta = new Rectangle(0, outerHeight - height - statusBarHeight, DesktopBounds.Width - 2, statusBarHeight);
-				lb = Draw.GetGradientBrush(recta, ThemeColors.StatusBarBlend, new float[] { 0, 1 });
-				recta.Width = width;
-				g.FillRectangle(lb, recta);
-				recta.X = outerWidth - width;
-				g.FillRectangle(lb, recta);
-				lb.Dispose();
+				borderRect = new Rectangle(0, outerHeight - height - statusBarHeight, DesktopBounds.Width - 2, statusBarHeight);
+				gradientBrush = Draw.GetGradientBrush(borderRect, ThemeColors.StatusBarBlend, new float[] { 0, 1 });
+				borderRect.Width = width;
+				g.FillRectangle(gradientBrush, borderRect);
+				borderRect.X = outerWidth - width;
+				g.FillRectangle(gradientBrush, borderRect);
+				gradientBrush.Dispose();
 
 	
 				Rectangle mRect = new Rectangle(0, 0, rect.Width - 1, rect.Height - 1);
