@@ -218,12 +218,12 @@ namespace ValleTia.StudioAppFramework
             // Separator opacity grows with shrinking. Below 60 px of slack no separators are
             // drawn. 80 px gives 3, which is alpha 153. 100 px or more clamps to 5, which is fully
             // opaque.
-            int alpha2 = rightPad / 10 - 5;
-            if (alpha2 > 0)
+            int separatorOpacity = rightPad / 10 - 5;
+            if (separatorOpacity > 0)
             {
-                if (alpha2 > 5)
-                    alpha2 = 5;
-                tabSeparatorPen = new Pen(Color.FromArgb(alpha2 * 255 / 5, 124, 160, 210));
+                if (separatorOpacity > 5)
+                    separatorOpacity = 5;
+                tabSeparatorPen = new Pen(Color.FromArgb(separatorOpacity * 255 / 5, 124, 160, 210));
             }
             foreach (RibbonTabInfo tab in tabs)
             {
@@ -530,9 +530,8 @@ namespace ValleTia.StudioAppFramework
                 int checkBoxSize = 1 + Metrics.AdjustForDpi(12);
                 int checkBoxTopOffset = (rect.Height - checkBoxSize) / 2;
                 Rectangle checkBoxRect = new Rectangle(rect.Left + 2, rect.Top + checkBoxTopOffset, checkBoxSize, checkBoxSize);
-                Graphics boxGraphics = g;
                 Pen borderPen = new Pen(isTracked ? Color.FromArgb(85, 119, 163) : Color.FromArgb(171, 193, 222));
-                boxGraphics.DrawRectangle(borderPen, checkBoxRect);
+                g.DrawRectangle(borderPen, checkBoxRect);
                 borderPen.Dispose();
                 checkBoxRect.Inflate(-1, -1);
                 using (Pen innerPen = new Pen(isTracked ? Color.FromArgb(222, 234, 250) : Color.FromArgb(244, 244, 244)))
@@ -882,7 +881,7 @@ namespace ValleTia.StudioAppFramework
             switch (btnIndex)
             {
                 case 0:
-                    Draw.DrawUpArrow(g, rect.Right - 7, rect.Top + RibbonTabRenderer.NumFlashAnimSteps, isEnabled);
+                    Draw.DrawUpArrow(g, rect.Right - 7, rect.Top + 12, isEnabled);
                     break;
                 case 1:
                     Draw.DrawDownArrow(g, rect.Right - 7, rect.Top + 10, isEnabled);
