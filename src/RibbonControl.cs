@@ -273,7 +273,7 @@ namespace ValleTia.StudioAppFramework
 				{
 					// Flashing tabs bounce FlashAnim between 0 and 12. When FlashDelta returns to
 					// 0, FlashAnim fades back down to 0 one step per tick.
-					if (tab.FlashAnim == 12)
+					if (tab.FlashAnim == RibbonTabRenderer.NumFlashAnimSteps)
 						tab.FlashDelta = -1;
 					else if (tab.FlashAnim == 0)
 						tab.FlashDelta = 1;
@@ -299,7 +299,7 @@ namespace ValleTia.StudioAppFramework
 				{
 					if (group == _trackedGroup)
 					{
-						if (group.TrackedAnim < 8)
+						if (group.TrackedAnim < RibbonTabRenderer.NumGroupAnimSteps)
 						{
 							group.TrackedAnim++;
 							Invalidate(new Rectangle(offset + group.Pos, Metrics.TitleAndRibbonTabHeight, group.Width, Metrics.RibbonContentAreaHeight));
@@ -975,7 +975,7 @@ namespace ValleTia.StudioAppFramework
 				// First stage: if the overflow can be absorbed by reducing the space between tabs,
 				// each gap shrinks but never below `gap` pixels. Tab widths stay at their
 				// preferred size.
-				if (deltaWidth <= (_tabs.Count - 1) * ((int)Metrics.RibbonTabDist - gap))
+				if (deltaWidth <= (_tabs.Count - 1) * (Metrics.RibbonTabDist - gap))
 				{
 					// The remainder is spread one pixel at a time over the first gaps. For
 					// example, 3 tabs with deltaWidth 5 give shrinkAmount 2 and over 1, so the
@@ -1006,7 +1006,7 @@ namespace ValleTia.StudioAppFramework
 					// on hover.
 					_tabsCompacted = true;
 					// Whatever the gap reduction already covered is removed from the overflow.
-					deltaWidth -= (_tabs.Count - 1) * ((int)Metrics.RibbonTabDist - gap);
+					deltaWidth -= (_tabs.Count - 1) * (Metrics.RibbonTabDist - gap);
 
 					foreach (RibbonTabInfo tab in _tabs)
 					{
