@@ -58,7 +58,7 @@ namespace ValleTia.StudioAppFramework
 			_animationTimer.Interval = 50;
 			_animationTimer.Tick += _animationTimer_Tick;
 
-			UIEnvironment.ActiveRibbonTabChanged += UIEnvironmentExt_ActiveRibbonTabChanged;
+			UIEnvironment.ActiveRibbonTabChanged += UIEnvironment_ActiveRibbonTabChanged;
 
 			//And the help button.
 			int imageSize = Metrics.SmallImageSize;
@@ -95,7 +95,7 @@ namespace ValleTia.StudioAppFramework
 				this._animationTimer.Tick -= _animationTimer_Tick;
 				this._animationTimer.Stop();
 				this._animationTimer.Dispose();
-				ABB.Robotics.RobotStudio.Environment.UIEnvironment.ActiveRibbonTabChanged -= UIEnvironmentExt_ActiveRibbonTabChanged;
+				ABB.Robotics.RobotStudio.Environment.UIEnvironment.ActiveRibbonTabChanged -= UIEnvironment_ActiveRibbonTabChanged;
 				UIEnvironment.ExecutingCommand -= UIEnvironment_ExecutingCommand;
 				StudioAppFramework.ThemeManager.DwmEnabledChanged -= ThemeManager_DwmEnabledChanged;
 			}
@@ -154,12 +154,12 @@ namespace ValleTia.StudioAppFramework
 				}
 				_maximizeBitmap = null;
 				_restoreBitmap = null;
-				(Parent as System.Windows.Forms.Form).SizeChanged -= RibbonControl_SizeChanged;
+				(Parent as System.Windows.Forms.Form).SizeChanged -= ParentForm_SizeChanged;
 			}
 			else
 			{
 				CreateNonDwmTitleBarButtons();
-				(Parent as System.Windows.Forms.Form).SizeChanged += RibbonControl_SizeChanged;
+				(Parent as System.Windows.Forms.Form).SizeChanged += ParentForm_SizeChanged;
 			}
 		}
 
@@ -216,7 +216,7 @@ namespace ValleTia.StudioAppFramework
 		#endregion
 		#region event handlers
 
-		void UIEnvironmentExt_ActiveRibbonTabChanged(object sender, EventArgs e)
+		void UIEnvironment_ActiveRibbonTabChanged(object sender, EventArgs e)
 		{
 			_ribbonBuilder.BuildTabList(_tabs, _ctxTabGroups, false);
 			SetSelectedTab(UIEnvironment.ActiveRibbonTab);
@@ -354,7 +354,7 @@ namespace ValleTia.StudioAppFramework
 			_quickAccessCustomizeControl.Location = new Point(_quickAccessToolbar.Right + 1, _quickAccessToolbar.Top);
 			// the customize control will listen to PreferredWidthChanged events on the 
 			// QAT to monitor width changes
-			_quickAccessToolbar.PreferredWidthChanged += new EventHandler(this._quickAccessToolbar_SizeChanged);
+			_quickAccessToolbar.PreferredWidthChanged += new EventHandler(this._quickAccessToolbar_PreferredWidthChanged);
 
 			CommandBarPopup popupMenu = new CommandBarPopup(null);
 			popupMenu.Controls.Add(new CommandBarHeader(Properties.Resources.CustomizeQuickAccessToolbar));
@@ -378,7 +378,7 @@ namespace ValleTia.StudioAppFramework
 			_ribbonBuilder.BuildTabList(_tabs, _ctxTabGroups, true);
 
 			if (ThemeManager.IsDwmEnabled == false)
-				(Parent as System.Windows.Forms.Form).SizeChanged += RibbonControl_SizeChanged;
+				(Parent as System.Windows.Forms.Form).SizeChanged += ParentForm_SizeChanged;
 		}
 
 		private void candidateGrp_ExecuteCommand(object sender, CommandGroupExecuteCommandEventArgs e)
@@ -407,7 +407,7 @@ namespace ValleTia.StudioAppFramework
 			}
 		}
 
-		private void _quickAccessToolbar_SizeChanged(object sender, EventArgs e)
+		private void _quickAccessToolbar_PreferredWidthChanged(object sender, EventArgs e)
 		{
 			// The customize button follows the toolbar's right edge whenever its preferred width
 			// changes, for example when commands are added or removed.
@@ -415,7 +415,7 @@ namespace ValleTia.StudioAppFramework
 			_quickAccessCustomizeControl.Left = _quickAccessToolbar.Right + 1;
 		}
 
-		void RibbonControl_SizeChanged(object sender, EventArgs e)
+		void ParentForm_SizeChanged(object sender, EventArgs e)
 		{
 			if(((System.Windows.Forms.Form)this.Parent).WindowState == FormWindowState.Maximized)
 			{
