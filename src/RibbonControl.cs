@@ -243,15 +243,15 @@ namespace ValleTia.StudioAppFramework
 
 		async void _helpButton_Click(object sender, EventArgs e)
 		{
-			CommandBarButton b = StudioAppFrameworkHost.HelpCommand as CommandBarButton;
-			CommandBarPopup p = StudioAppFrameworkHost.HelpCommand as CommandBarPopup;
-			if (b != null)
+			CommandBarButton button = StudioAppFrameworkHost.HelpCommand as CommandBarButton;
+			CommandBarPopup popup = StudioAppFrameworkHost.HelpCommand as CommandBarPopup;
+			if (button != null)
 			{
-				await EnvironmentAPI.EventDispatcher.RaiseExecuteCommandAsync(b);
+				await EnvironmentAPI.EventDispatcher.RaiseExecuteCommandAsync(button);
 			}
-			else if (p != null)
+			else if (popup != null)
 			{
-				_helpButton.ShowPopup(p);
+				_helpButton.ShowPopup(popup);
 			}
 		}
 
@@ -400,10 +400,10 @@ namespace ValleTia.StudioAppFramework
 			// runs through the list of quick access candidates and adds them to
 			// list of popup menu's controls, with checkmarked boxes
 
-			foreach (CommandBarControl x in UIEnvironment.QuickAccessCandidates)
+			foreach (CommandBarControl candidate in UIEnvironment.QuickAccessCandidates)
 			{
-				if (x.Visible)
-					e.AddItem(x.Caption, x, UIEnvironment.QuickAccessToolBar.Controls.Contains(x));
+				if (candidate.Visible)
+					e.AddItem(candidate.Caption, candidate, UIEnvironment.QuickAccessToolBar.Controls.Contains(candidate));
 			}
 		}
 
@@ -553,11 +553,11 @@ namespace ValleTia.StudioAppFramework
 							for (int x = 0; x < 20; x++)
 							{
 								Double f = ((Double)x) / 20;
-								Color temp = this._captionGradient.GetPixel(x, y);
-								this._captionGradient.SetPixel(x, y, Color.FromArgb((int)(temp.A * f), temp));
+								Color pixel = this._captionGradient.GetPixel(x, y);
+								this._captionGradient.SetPixel(x, y, Color.FromArgb((int)(pixel.A * f), pixel));
 
-								temp = this._captionGradient.GetPixel(Width - x - 1, y);
-								this._captionGradient.SetPixel(Width - x - 1, y, Color.FromArgb((int)(temp.A * f), temp));
+								pixel = this._captionGradient.GetPixel(Width - x - 1, y);
+								this._captionGradient.SetPixel(Width - x - 1, y, Color.FromArgb((int)(pixel.A * f), pixel));
 
 							}
 						}
@@ -879,15 +879,15 @@ namespace ValleTia.StudioAppFramework
 
 			// The title text is centred between the Quick Access Toolbar and the caption buttons.
 			// When contextual tabs are visible, it is centred right of their captions.
-			int captionButtonsEdge = SystemInformation.CaptionButtonSize.Width * 3 + 4;
-			int captionButtonsLeftEdge = _quickAccessToolbar.Right + 15;
+			int captionButtonsWidth = SystemInformation.CaptionButtonSize.Width * 3 + 4;
+			int titleLeftEdge = _quickAccessToolbar.Right + 15;
 			if (_ctxTabGroups.Count > 0)
-				captionButtonsLeftEdge = Math.Max(_ctxTabGroups[_ctxTabGroups.Count - 1].Pos + _ctxTabGroups[_ctxTabGroups.Count - 1].Width, captionButtonsLeftEdge);
+				titleLeftEdge = Math.Max(_ctxTabGroups[_ctxTabGroups.Count - 1].Pos + _ctxTabGroups[_ctxTabGroups.Count - 1].Width, titleLeftEdge);
 
 			int imageX, imageY;
 			if (ThemeManager.IsDwmEnabled)
 			{
-				Rectangle titleRect = new Rectangle(captionButtonsLeftEdge, 0, ClientSize.Width - captionButtonsLeftEdge - captionButtonsEdge, Metrics.TitleBarHeight);
+				Rectangle titleRect = new Rectangle(titleLeftEdge, 0, ClientSize.Width - titleLeftEdge - captionButtonsWidth, Metrics.TitleBarHeight);
 				if (clipRect.IntersectsWith(titleRect))
 				{
 					if (maximized)
@@ -903,7 +903,7 @@ namespace ValleTia.StudioAppFramework
 				bool isActive = (Parent as MainForm).IsActive;
 				Rectangle captionRect = new Rectangle(0, 0, Width, Metrics.TitleAndRibbonTabHeight);
 				g.FillRectangle(Draw.GetGradientBrush(captionRect, isActive ? ThemeColors.TitleBarBlend : ThemeColors.InactiveTitleBarBlend, new float[] { 0, 1 }), captionRect);
-				g.DrawString(text, font, isActive ? ThemeColors.MainFormCaptionBrush : ThemeColors.MainFormInactiveCaptionBrush, new Rectangle(captionButtonsLeftEdge, 0, ClientSize.Width - captionButtonsLeftEdge - captionButtonsEdge, Metrics.TitleBarHeight), stringFormat);
+				g.DrawString(text, font, isActive ? ThemeColors.MainFormCaptionBrush : ThemeColors.MainFormInactiveCaptionBrush, new Rectangle(titleLeftEdge, 0, ClientSize.Width - titleLeftEdge - captionButtonsWidth, Metrics.TitleBarHeight), stringFormat);
 				g.DrawLine(ThemeColors.MainFormBorderPen, 0, 0, captionRect.Width, 0);
 
 				if (_minimizeButton != null && _maximizeButton != null && _closeButton != null)
@@ -913,12 +913,11 @@ namespace ValleTia.StudioAppFramework
 					_closeButton.OnPaint(g);
 				}
 			}
-			int maximizedWidth = maximized ? 1 : 0;
+			int maximizedOffset = maximized ? 1 : 0;
 			// The app icon starts 2 pixels in on Windows 10 and later with DWM. Otherwise it moves
 			// 1 pixel when maximized.
-			int qatMargin = ThemeManager.IsDwmEnabled && System.Environment.OSVersion.Version.Major >= 10 ? 2 : maximizedWidth;
-			imageX = qatMargin;
-			imageY = maximizedWidth + (Metrics.TitleBarHeight - Metrics.SmallImageSize) / 2 + 1;
+			imageX = ThemeManager.IsDwmEnabled && System.Environment.OSVersion.Version.Major >= 10 ? 2 : maximizedOffset;
+			imageY = maximizedOffset + (Metrics.TitleBarHeight - Metrics.SmallImageSize) / 2 + 1;
 			g.DrawImage(StudioAppFrameworkHost.AppButtonImage, new Rectangle(imageX, imageY, Metrics.SmallImageSize, Metrics.SmallImageSize));
 		}
 
@@ -1414,8 +1413,8 @@ namespace ValleTia.StudioAppFramework
 			{
 				// Group hover animations are reset before the tab changes, so the old tab's groups
 				// do not keep animating from stale state.
-				foreach (RibbonGroupInfo g in _selectedTab.Groups)
-					g.TrackedAnim = -1;
+				foreach (RibbonGroupInfo group in _selectedTab.Groups)
+					group.TrackedAnim = -1;
 				UIEnvironment.BackstageVisible = tab.IsBackstageTab;
 				if (!tab.IsBackstageTab)
 					UIEnvironment.ActiveRibbonTab = tab.RibbonTab;	// also triggers SetSelectedTab
@@ -1439,9 +1438,8 @@ namespace ValleTia.StudioAppFramework
 				if (e.Y > Metrics.TitleBarHeight && e.Y < Metrics.TitleBarHeight + 25)
 				{
 					// show the QAT customization popup menu
-					var t = _quickAccessCustomizeControl.Button.Popup;
-					var p = new PopupMenu(t, true);
-					PopupManager.FromControl(this).ShowPopupAsync(p, PointToScreen(e.Location));
+					var popupMenu = new PopupMenu(_quickAccessCustomizeControl.Button.Popup, true);
+					PopupManager.FromControl(this).ShowPopupAsync(popupMenu, PointToScreen(e.Location));
 				}
 
 			}
@@ -1553,11 +1551,11 @@ namespace ValleTia.StudioAppFramework
 				// keep negative values on multi-monitor setups, where a screen to the left of or
 				// above the primary one gives negative X or Y.
 				short ly = unchecked((short)((m.LParam.ToInt32() >> 16) & 0xffff));
-				Point ptC = PointToScreen(new Point(0, 0));
+				Point clientOrigin = PointToScreen(new Point(0, 0));
 				// Subtracting the client origin in screen coordinates turns the point into client
 				// coordinates, which InTitleBar and RibbonTabFromPoint expect.
-				ly -= unchecked((short)ptC.Y);
-				lx -= unchecked((short)ptC.X);
+				ly -= unchecked((short)clientOrigin.Y);
+				lx -= unchecked((short)clientOrigin.X);
 				if (InTitleBar(lx, ly))
 				{
 					m.Result = (IntPtr)(-1);
