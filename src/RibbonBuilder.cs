@@ -415,13 +415,13 @@ namespace ValleTia.StudioAppFramework
         {
             const int RibbonItemVerticalDist = 8;
             int y = RibbonItemVerticalDist;
-            var r = Metrics.RibbonContentAreaHeight - RibbonItemVerticalDist - Metrics.RibbonGroupTitleHeight;
+            var height = Metrics.RibbonContentAreaHeight - RibbonItemVerticalDist - Metrics.RibbonGroupTitleHeight;
             Rectangle rect;
             int x = 0;
             // 24 is the starting and reset width of a triplet column. The column grows to fit its
             // widest item.
-            int TripletSize = 24;
-            int TripletRow = -1;
+            int tripletSize = 24;
+            int tripletRow = -1;
             List<CommandBarControl> smallGrpControls = null;
             var curTriplet = new List<RibbonItemInfo>();
 
@@ -439,16 +439,16 @@ namespace ValleTia.StudioAppFramework
                     }
                     else
                     {
-                        if (TripletRow > -1)
+                        if (tripletRow > -1)
                         {
-                            FixTripletRects(curTriplet, ref TripletSize);
-                            TripletRow = -1;
-                            x += TripletSize;
-                            TripletSize = 24;
+                            FixTripletRects(curTriplet, ref tripletSize);
+                            tripletRow = -1;
+                            x += tripletSize;
+                            tripletSize = 24;
                             curTriplet.Clear();
                         }
 
-                        rect = new Rectangle(x, y, 2, r);
+                        rect = new Rectangle(x, y, 2, height);
                         list.Add(new RibbonItemInfo(c, rect, RibbonItemType.Separator));
                         // A separator is 2 pixels wide and takes 6 pixels of horizontal space,
                         // leaving the rest as margin.
@@ -470,18 +470,18 @@ namespace ValleTia.StudioAppFramework
                         continue;
                     case RibbonControlLayout.Large:
                         {
-                            if (TripletRow > -1)
+                            if (tripletRow > -1)
                             {
-                                FixTripletRects(curTriplet, ref TripletSize);
-                                TripletRow = -1;
-                                x += TripletSize;
+                                FixTripletRects(curTriplet, ref tripletSize);
+                                tripletRow = -1;
+                                x += tripletSize;
                                 x += Metrics.RibbonGroupDist;
-                                TripletSize = 24;
+                                tripletSize = 24;
                                 curTriplet.Clear();
                             }
                             if (smallGrpControls != null)
                             {
-                                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, r);
+                                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, height);
                                 x += Metrics.RibbonGroupDist;
                                 smallGrpControls = null;
                             }
@@ -491,7 +491,7 @@ namespace ValleTia.StudioAppFramework
                             GetLargeButtonInfo(g, c, out text, out w);
                             // Large buttons start 3 pixels higher and are 2 pixels taller than the
                             // content area, so they fill the group more fully.
-                            rect = new Rectangle(x, y - 3, w, r + 2);
+                            rect = new Rectangle(x, y - 3, w, height + 2);
                             list.Add(new RibbonItemInfo(c, rect, RibbonItemType.Large, text));
                             x += w + Metrics.RibbonGroupDist;
                         }
@@ -504,38 +504,38 @@ namespace ValleTia.StudioAppFramework
                             var isDblLabel = ctrlLayout == RibbonControlLayout.SmallDoubleLabel || ctrlLayout == RibbonControlLayout.SmallDoubleLabelNoText;
                             if (smallGrpControls != null)
                             {
-                                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, r);
+                                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, height);
                                 x += Metrics.RibbonGroupDist;
                                 smallGrpControls = null;
                             }
-                            ++TripletRow;
+                            ++tripletRow;
 
                             string text = (ctrlLayout == RibbonControlLayout.SmallTripleNoText || ctrlLayout == RibbonControlLayout.SmallDoubleLabelNoText) ? null : c.Caption.Replace("...", "").Replace("&", "").Trim();
 
                             var w = RibbonTabRenderer.CalcTripletItemWidth(g, c, text);
-                            if (w > TripletSize)
-                                TripletSize = w;
+                            if (w > tripletSize)
+                                tripletSize = w;
 
-                            rect = new Rectangle(x, y + TripletRow * (Metrics.RibbonTripletItemHeight + Metrics.RibbonTripletDist), w, Metrics.RibbonTripletItemHeight);
+                            rect = new Rectangle(x, y + tripletRow * (Metrics.RibbonTripletItemHeight + Metrics.RibbonTripletDist), w, Metrics.RibbonTripletItemHeight);
                             // Double-label rows get extra vertical spacing for each row they
                             // cover, including the first.
                             if (isDblLabel)
-                                rect.Y += Metrics.RibbonTripletDistDbl * (TripletRow + 1);
+                                rect.Y += Metrics.RibbonTripletDistDbl * (tripletRow + 1);
                             var tripletInfo = new RibbonItemInfo(c, rect, RibbonItemType.Small, text);
-                            tripletInfo.Row = TripletRow;
+                            tripletInfo.Row = tripletRow;
                             list.Add(tripletInfo);
                             curTriplet.Add(tripletInfo);
 
                             bool wideLayout = ctrlLayout == RibbonControlLayout.SmallDoubleLabel || ctrlLayout == RibbonControlLayout.SmallDoubleLabelNoText;
                             // A triplet column is closed after three rows, or after two when the
                             // control is double-label.
-                            if (TripletRow == 2 || (wideLayout && TripletRow == 1))
+                            if (tripletRow == 2 || (wideLayout && tripletRow == 1))
                             {
-                                FixTripletRects(curTriplet, ref TripletSize);
-                                TripletRow = -1;
-                                x += TripletSize;
+                                FixTripletRects(curTriplet, ref tripletSize);
+                                tripletRow = -1;
+                                x += tripletSize;
                                 x += Metrics.RibbonGroupDist;
-                                TripletSize = 24;
+                                tripletSize = 24;
                                 curTriplet.Clear();
                             }
                             continue;
@@ -544,13 +544,13 @@ namespace ValleTia.StudioAppFramework
                     case RibbonControlLayout.SmallColumnNoText:
                     case RibbonControlLayout.SmallColumnNoTextInGallery:
                         {
-                            if (TripletRow > -1)
+                            if (tripletRow > -1)
                             {
-                                FixTripletRects(curTriplet, ref TripletSize);
-                                TripletRow = -1;
-                                x += TripletSize;
+                                FixTripletRects(curTriplet, ref tripletSize);
+                                tripletRow = -1;
+                                x += tripletSize;
                                 x += Metrics.RibbonGroupDist;
-                                TripletSize = 24;
+                                tripletSize = 24;
                                 curTriplet.Clear();
                             }
                             if (smallGrpControls == null)
@@ -563,18 +563,18 @@ namespace ValleTia.StudioAppFramework
                             var gallery = c as CommandBarGalleryPopup;
                             if (gallery != null)
                             {
-                                if (TripletRow > -1)
+                                if (tripletRow > -1)
                                 {
-                                    FixTripletRects(curTriplet, ref TripletSize);
-                                    TripletRow = -1;
-                                    x += TripletSize;
+                                    FixTripletRects(curTriplet, ref tripletSize);
+                                    tripletRow = -1;
+                                    x += tripletSize;
                                     x += Metrics.RibbonGroupDist;
-                                    TripletSize = 24;
+                                    tripletSize = 24;
                                     curTriplet.Clear();
                                 }
                                 if (smallGrpControls != null)
                                 {
-                                    x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, r);
+                                    x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, height);
                                     x += Metrics.RibbonGroupDist;
                                     smallGrpControls = null;
                                 }
@@ -583,21 +583,21 @@ namespace ValleTia.StudioAppFramework
                                 // padding on both sides, plus the scroll button and 2 extra
                                 // pixels.
                                 var galleryWidth = (size.Width + Metrics.GalleryPadding * 2) * 3 + Metrics.InlineGalleryButtonWidth + 2;
-                                rect = new Rectangle(x + 1, y - 1, galleryWidth, r - 2);
+                                rect = new Rectangle(x + 1, y - 1, galleryWidth, height - 2);
                                 var item = new RibbonItemInfo(gallery, rect, RibbonItemType.Inline, "");
                                 var state = new InlineGalleryState();
-                                foreach (var item0 in gallery.GalleryControls)
+                                foreach (var galleryControl in gallery.GalleryControls)
                                 {
-                                    if (!item0.Visible)
+                                    if (!galleryControl.Visible)
                                         continue;
 
-                                    if (!(item0 is CommandBarButton))
+                                    if (!(galleryControl is CommandBarButton))
                                         continue;
 
-                                    if (item0.Image == null && item0.LargeImage == null)
+                                    if (galleryControl.Image == null && galleryControl.LargeImage == null)
                                         continue;
 
-                                    state.ChildControls.Add(item0 as CommandBarButton);
+                                    state.ChildControls.Add(galleryControl as CommandBarButton);
                                 }
 
                                 // This is how many rows lie beyond the first. When there are more,
@@ -618,14 +618,14 @@ namespace ValleTia.StudioAppFramework
 
             if (smallGrpControls != null)
             {
-                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, r);
+                x += BuildSmallGroup(grp, idx, list, smallGrpControls, x, y, height);
                 x += Metrics.RibbonGroupDist;
             }
 
-            if (TripletRow > -1)
+            if (tripletRow > -1)
             {
-                FixTripletRects(curTriplet, ref TripletSize);
-                x += TripletSize;
+                FixTripletRects(curTriplet, ref tripletSize);
+                x += tripletSize;
                 x += Metrics.RibbonGroupDist;
             }
             return x;
@@ -839,7 +839,7 @@ namespace ValleTia.StudioAppFramework
             int lastIndexOfWidth = 9999;
             string textForLastIndexOf = null;
             string textForIndexOf = null;
-            int popupSplitWidth = ((ctl as CommandBarPopup) != null) ? Metrics.SplitButtonWidth : 0;
+            int popupSplitWidth = (ctl is CommandBarPopup) ? Metrics.SplitButtonWidth : 0;
 
             // A break at index 0 is ignored, because it would leave the first line empty.
             if (lastIndexOf > 0)
