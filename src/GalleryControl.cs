@@ -267,8 +267,7 @@ namespace ValleTia.StudioAppFramework {
             }
 
             // Width always covers NumberOfColumns items, even when fewer are visible.
-            int w = _galleryPopup.NumberOfColumns * itemSize.Width;
-            Width = w;
+            Width = _galleryPopup.NumberOfColumns * itemSize.Width;
 
             // Height stays 0 only when no visible control produced an item or a header.
             if (Height == 0) {
