@@ -499,7 +499,7 @@ namespace ValleTia.StudioAppFramework
             this.Width = _group.Width + 2;
             // The vertical offset of -2 matches the -2 passed to DrawTabContentArea in OnPaint, so
             // hit testing and drawing line up.
-            _controller = new RibbonController(PopupManager.FromControl(ribbon), (PopupBase) this, -2);
+            _controller = new RibbonController(PopupManager.FromControl(ribbon), this, -2);
             // The controller takes a tab rather than a single group, so the copy is wrapped in a
             // tab that holds only this group.
             _controller.SetTab(_pseudoTab);
