@@ -22,7 +22,7 @@ namespace ValleTia.StudioAppFramework
 			FormBorderStyle = FormBorderStyle.None;
 			ShowIcon = false;
 			StartPosition = FormStartPosition.Manual;
-			ClientSize = new Size((int)Metrics.DockButtonSize,(int)Metrics.DockButtonSize);
+			ClientSize = new Size(Metrics.DockButtonSize,Metrics.DockButtonSize);
 		}
 
 		public bool IsSelected 
@@ -57,7 +57,7 @@ namespace ValleTia.StudioAppFramework
 			{
 				// -1 is HWND_TOPMOST. The window is shown topmost without taking focus, and
 				// Visible keeps Windows Forms in step.
-				Win32.SetWindowPos(Handle, new IntPtr(-1), pt.X, pt.Y, (int)Metrics.DockButtonSize, (int)Metrics.DockButtonSize, (int)Win32.WindowPosFlags.SWP_NOACTIVATE | (int)Win32.WindowPosFlags.SWP_SHOWWINDOW); 
+				Win32.SetWindowPos(Handle, new IntPtr(-1), pt.X, pt.Y, Metrics.DockButtonSize, Metrics.DockButtonSize, (int)Win32.WindowPosFlags.SWP_NOACTIVATE | (int)Win32.WindowPosFlags.SWP_SHOWWINDOW); 
 				Visible = true;
 			}
 		}
@@ -68,7 +68,7 @@ namespace ValleTia.StudioAppFramework
 
 			// Rounds the corners. The window takes ownership of the region, so it is not deleted
 			// here.
-			IntPtr rgn = Win32.CreateRoundRectRgn ( 0, 0, (int)Metrics.DockButtonSize, (int)Metrics.DockButtonSize, 4, 4 );
+			IntPtr rgn = Win32.CreateRoundRectRgn ( 0, 0, Metrics.DockButtonSize, Metrics.DockButtonSize, 4, 4 );
 			Win32.SetWindowRgn ( Handle, rgn, 1 );
 		}
 
