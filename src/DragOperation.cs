@@ -131,8 +131,7 @@ namespace ValleTia.StudioAppFramework
 
 		void HideDockButtons()
 		{
-			// 9 is the length of _dockButtons.
-			for (int i = 0; i < 9; i++)
+			for (int i = 0; i < _dockButtons.Length; i++)
 			{
 				if (_dockButtons[i].Visible)
 					_dockButtons[i].Hide();
@@ -175,7 +174,7 @@ namespace ValleTia.StudioAppFramework
 			}
 			else
 			{
-				for (int i = 4; i < 9; i++)
+				for (int i = 4; i < _dockButtons.Length; i++)
 				{
 					if (_dockButtons[i].Visible)
 						_dockButtons[i].Hide();
@@ -184,7 +183,7 @@ namespace ValleTia.StudioAppFramework
 
 			// Visible buttons get the cursor position so their IsSelected state follows it.
 			// CalcDockInfo reads that state.
-			for (int i = 0; i < 9; i++)
+			for (int i = 0; i < _dockButtons.Length; i++)
 			{
 				if (_dockButtons[i].Visible)
 					_dockButtons[i].SetMousePosition(ptScreen.X, ptScreen.Y);
@@ -324,7 +323,7 @@ namespace ValleTia.StudioAppFramework
 		{
 			// First, get the dockButton we've activated
 			int dockButtonIndex = -1;
-			for (int i = 0; i < 9; i++)
+			for (int i = 0; i < _dockButtons.Length; i++)
 			{
 				if (_dockButtons[i].IsSelected)
 				{
