@@ -501,8 +501,7 @@ namespace ValleTia.StudioAppFramework
         {
             get
             {
-                IEnumerable<MdiChildInfo> windows = GetAllControls();
-                return !windows.Any();
+                return !GetAllControls().Any();
             }            
         }
 
@@ -622,8 +621,7 @@ namespace ValleTia.StudioAppFramework
                         ci.TabWidth = Metrics.MdiTabHeight * 2;
                     }
 
-                    GraphicsPath p = CreateTabPath(nextPos, ci, 0, Metrics.MdiTabHeight);
-                    ci.TabPath = p;
+                    ci.TabPath = CreateTabPath(nextPos, ci, 0, Metrics.MdiTabHeight);
 
                     nextPos += ci.TabWidth;
 
@@ -703,8 +701,7 @@ namespace ValleTia.StudioAppFramework
                         c.TabWidth = Metrics.MdiTabHeight * 2;
                     }                    
 
-                    GraphicsPath p = CreateTabPath(nextPos, c, Metrics.MdiTabHeight + 2, Metrics.MdiTabHeight - 2);
-                    c.TabPath = p;
+                    c.TabPath = CreateTabPath(nextPos, c, Metrics.MdiTabHeight + 2, Metrics.MdiTabHeight - 2);
                     nextPos += c.TabWidth;
                 }
             }
@@ -943,8 +940,7 @@ namespace ValleTia.StudioAppFramework
                     {
                         if (!child.Window.Locked)
                         {
-                            bool closed = child.Window.Close();
-                            if (!closed)
+                            if (!child.Window.Close())
                             {
                                 break;
                             }
