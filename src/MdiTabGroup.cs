@@ -524,19 +524,19 @@ namespace ValleTia.StudioAppFramework
         /// </summary>
         public bool MoveFocusToNextWindow(Window wnd, bool forward)
         {
-            List<MdiChildInfo> allControls = GetAllControls().Where(c => c.Visible).ToList();
+            List<MdiChildInfo> visibleControls = GetAllControls().Where(c => c.Visible).ToList();
             if( wnd == null )
             {
-                MdiChildInfo baseCtl = forward ? allControls[0] : allControls[allControls.Count - 1];
+                MdiChildInfo baseCtl = forward ? visibleControls[0] : visibleControls[visibleControls.Count - 1];
                 SetActiveWindow(baseCtl.Window);
                 baseCtl.Window.Control.Focus();
                 return true;
             }
             
             MdiChildInfo ci = GetMdiChildInfo(wnd);
-            int index = allControls.IndexOf(ci);
+            int index = visibleControls.IndexOf(ci);
             index += forward ? 1 : -1;
-            if( index >= allControls.Count )
+            if( index >= visibleControls.Count )
             {
                 return false;
             }
@@ -544,7 +544,7 @@ namespace ValleTia.StudioAppFramework
             {
                 return false;
             }
-            ci = allControls[index];
+            ci = visibleControls[index];
             SetActiveWindow(ci.Window);
             ci.Window.Control.Focus();
             return true;
@@ -1216,12 +1216,12 @@ namespace ValleTia.StudioAppFramework
                     // Stores this group's share of the split direction, e.g. 300 of 900 pixels
                     // gives 0.333. A zero-sized client is treated as 1 to avoid dividing by zero.
                     double totalWidth = _mdiClient.Width > 0 ? _mdiClient.Width : 1;
-                    _fractionalSize = (double)this.Width / totalWidth;
+                    _fractionalSize = this.Width / totalWidth;
                 }
                 else
                 {
                     double totalHeight = _mdiClient.Height > 0 ? _mdiClient.Height : 1;
-                    _fractionalSize = (double)this.Height / totalHeight;
+                    _fractionalSize = this.Height / totalHeight;
                 }
             }
             Invalidate();
@@ -1382,7 +1382,7 @@ namespace ValleTia.StudioAppFramework
                 MdiChildInfo child = ci as MdiChildInfo;
                 if (child != null)
                 {
-                    e.AddItem(((Window)child.Window).Caption, child, child == _activeControl);
+                    e.AddItem(child.Window.Caption, child, child == _activeControl);
                 }
                 MdiCategoryInfo cat = ci as MdiCategoryInfo;
                 if( cat != null )
@@ -1399,18 +1399,18 @@ namespace ValleTia.StudioAppFramework
 
         private void grp_ExecuteCommand(object sender, CommandGroupExecuteCommandEventArgs e)
         {
-            MdiChildInfo Win = (MdiChildInfo)e.Tag;
-            if (!GetAllControls().Contains(Win))
+            MdiChildInfo child = (MdiChildInfo)e.Tag;
+            if (!GetAllControls().Contains(child))
             {
                 // It might be removed in the meantime..
                 return;
             }
-            if (!Win.Visible)
+            if (!child.Visible)
             {
                 // It might become invisible in the meantime..
                 return;
             }
-            Window.ActiveWindow = Win.Window;
+            Window.ActiveWindow = child.Window;
         }
 
         private static List<MdiTabGroup> GetVisibleTabGroups()
