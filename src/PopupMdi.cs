@@ -51,7 +51,7 @@ namespace ValleTia.StudioAppFramework
       base.Dispose(disposing);
     }
 
-    private void Windows_Removed(object sender, ABB.Robotics.RobotStudio.Environment.WindowCollectionChangedEventArgs e)
+    private void Windows_Removed(object sender, WindowCollectionChangedEventArgs e)
     {
       // The notification bar belongs to one document window and is closed when that window is
       // removed.

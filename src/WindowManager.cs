@@ -454,9 +454,9 @@ namespace ValleTia.StudioAppFramework
                 _controlToWindow.Add(wnd.Control, wnd);
             }
 
-			if (wnd is ABB.Robotics.RobotStudio.Environment.DocumentWindow)
+			if (wnd is DocumentWindow)
 			{
-				_mdiClient.AddWindow((ABB.Robotics.RobotStudio.Environment.DocumentWindow)wnd, wnd.Visible);
+				_mdiClient.AddWindow((DocumentWindow)wnd, wnd.Visible);
 				// A new document window is activated and focused right away, but only if
 				// IsWindowVisible allows it.
 				ActivateWindow(wnd, true);
@@ -513,8 +513,6 @@ namespace ValleTia.StudioAppFramework
 		{
 			if (!UIEnvironment.Windows.Contains(wnd))
 				return;
-
-			bool isVisible = IsWindowVisible(wnd);
 
 			if (wnd is DocumentWindow)
 				_mdiClient.UpdateWindowVisibility(wnd);
@@ -589,9 +587,8 @@ namespace ValleTia.StudioAppFramework
 			if (!UIEnvironment.Windows.Contains(wnd))
 				return;
 
-			ToolWindow tool = wnd as ToolWindow;
-			if (tool is object)
-				_dockArea.UpdateWindowSize(tool);
+			if (wnd is object)
+				_dockArea.UpdateWindowSize(wnd);
 		}
 
 		// Called when the theme has changed
