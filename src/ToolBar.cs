@@ -61,7 +61,7 @@ namespace ValleTia.StudioAppFramework
 			BackColor = Color.Transparent;
 
 			// Placeholder size used before the first layout.
-			Width = (int) Metrics.ToolBarGripperWidth + 3;
+			Width = Metrics.ToolBarGripperWidth + 3;
             Height = Metrics.ToolBarHeight;
 			_preferredWidth = Width;
 
@@ -257,7 +257,7 @@ namespace ValleTia.StudioAppFramework
 						if (_listItems.Count > 0)
 						{
 							_listItems [_listItems.Count - 1].SeparatorAfter = true;
-							baseX += (int) Metrics.ToolBarSeparatorWidth;
+							baseX += Metrics.ToolBarSeparatorWidth;
 						}
 					}
 					else
@@ -293,7 +293,7 @@ namespace ValleTia.StudioAppFramework
 							baseX += 2;
 						}
 						// Vertically, every item takes one ToolBarHeight whatever its width.
-						baseX += _horizontal ? item.Width : (int) Metrics.ToolBarHeight;
+						baseX += _horizontal ? item.Width : Metrics.ToolBarHeight;
 					}
 				}
 			}
@@ -306,7 +306,7 @@ namespace ValleTia.StudioAppFramework
                 if (item.SeparatorAfter)
                 {
                     item.SeparatorAfter = false;
-                    baseX -= (int) Metrics.ToolBarSeparatorWidth;
+                    baseX -= Metrics.ToolBarSeparatorWidth;
                 }
 			}
 
@@ -456,21 +456,21 @@ namespace ValleTia.StudioAppFramework
 					if (image != null)
 					{
 						int imgOffsetY = _horizontal
-							? (Height - (int) Metrics.SmallImageSize) / 2
-							: item.Y + ((int) Metrics.ToolBarHeight - (int) Metrics.SmallImageSize) / 2;
+							? (Height - Metrics.SmallImageSize) / 2
+							: item.Y + (Metrics.ToolBarHeight - Metrics.SmallImageSize) / 2;
 
 						// The image is centred in a ToolBarButtonWidth cell at the item start. For
 						// image popups the arrow strip follows it.
-						int imgOffsetX = item.X + ((int) Metrics.ToolBarButtonWidth - (int) Metrics.SmallImageSize) / 2;
+						int imgOffsetX = item.X + (Metrics.ToolBarButtonWidth - Metrics.SmallImageSize) / 2;
 
 						if (item.Enabled)
-							g.DrawImage (image, new Rectangle (imgOffsetX, imgOffsetY, (int) Metrics.SmallImageSize, (int) Metrics.SmallImageSize));
+							g.DrawImage (image, new Rectangle (imgOffsetX, imgOffsetY, Metrics.SmallImageSize, Metrics.SmallImageSize));
 						else
-							Draw.DrawImageDisabled ( g, image, imgOffsetX, imgOffsetY, new Size ( (int) Metrics.SmallImageSize, (int) Metrics.SmallImageSize));								
+							Draw.DrawImageDisabled ( g, image, imgOffsetX, imgOffsetY, new Size ( Metrics.SmallImageSize, Metrics.SmallImageSize));								
 					}
 					else if (item.Text != null)
 					{
-						Rectangle rightText = new Rectangle(item.X, item.Y, item.Width, _horizontal ? Height : (int) Metrics.ToolBarHeight);
+						Rectangle rightText = new Rectangle(item.X, item.Y, item.Width, _horizontal ? Height : Metrics.ToolBarHeight);
 						// For popups the arrow strip is excluded from the text area.
 						if ( item.Control is CommandBarPopup )
 							rightText.Width -= Metrics.SplitButtonWidth;
@@ -499,8 +499,8 @@ namespace ValleTia.StudioAppFramework
 					{
 						// The arrow is centred in the SplitButtonWidth strip at the right end, 2
 						// pixels above the vertical middle.
-						int butY = item.Y + ((int) Metrics.ToolBarHeight / 2) - 2;
-						int butX = item.X + item.Width - ((int) Metrics.SplitButtonWidth / 2);
+						int butY = item.Y + (Metrics.ToolBarHeight / 2) - 2;
+						int butX = item.X + item.Width - (Metrics.SplitButtonWidth / 2);
 
 						using (Pen arrowPen = new Pen (textColor))
 							Draw.DrawDownArrow ( g, butX, butY, arrowPen );
@@ -514,12 +514,12 @@ namespace ValleTia.StudioAppFramework
 						if (_horizontal)
 						{
 							int posSep = item.X + item.Width + 2;
-							g.DrawLine (ThemeColors.SeparatorPen, posSep, item.Y + 5, posSep, (int) Metrics.ToolBarHeight - 6);
-							g.DrawLine (ThemeColors.SeparatorShadowPen, posSep + 1, item.Y + 6, posSep + 1, (int) Metrics.ToolBarHeight - 5);
+							g.DrawLine (ThemeColors.SeparatorPen, posSep, item.Y + 5, posSep, Metrics.ToolBarHeight - 6);
+							g.DrawLine (ThemeColors.SeparatorShadowPen, posSep + 1, item.Y + 6, posSep + 1, Metrics.ToolBarHeight - 5);
 						}
 						else
 						{
-							int posSep = item.Y + (int) Metrics.ToolBarHeight + 2;
+							int posSep = item.Y + Metrics.ToolBarHeight + 2;
 							g.DrawLine (ThemeColors.SeparatorPen, 5, posSep, Width - 6, posSep);
 							g.DrawLine (ThemeColors.SeparatorShadowPen, 6, posSep + 1, Width - 5, posSep + 1);
 						}
@@ -596,7 +596,7 @@ namespace ValleTia.StudioAppFramework
 				}
 				else
 				{
-					if ( y > item.Y && y < item.Y + (int) Metrics.ToolBarHeight )
+					if ( y > item.Y && y < item.Y + Metrics.ToolBarHeight )
 						return item;
 				}
 			}
@@ -624,21 +624,21 @@ namespace ValleTia.StudioAppFramework
 
 					// The popup is anchored under the item's bottom-left corner in screen
 					// coordinates. The rectangle passed with it is the item itself.
-					Point pt = new Point ( _trackedItem.X, _horizontal ? Height - 1 : _trackedItem.Y + (int) Metrics.ToolBarHeight - 1);
+					Point pt = new Point ( _trackedItem.X, _horizontal ? Height - 1 : _trackedItem.Y + Metrics.ToolBarHeight - 1);
 					pt = PointToScreen (pt);
 					
 					_activePopup = new PopupMenu ( (CommandBarPopup) _trackedControl, true );
 
 					PopupManager.FromControl ( this ).ShowPopupAsync (
 						_activePopup, pt,
-						new Rectangle ( pt.X,_horizontal? pt.Y - Height + 3 : pt.Y,_trackedItem.Width,_horizontal ? Height : (int) Metrics.ToolBarHeight) );
+						new Rectangle ( pt.X,_horizontal? pt.Y - Height + 3 : pt.Y,_trackedItem.Width,_horizontal ? Height : Metrics.ToolBarHeight) );
 					
 					_activePopup.Closed += popup_Closed;
 					_activePopup.Show ( );
 				}
 				else if (_trackedControl is CommandBarComboBox)
 				{
-					Point pt = new Point(_trackedItem.X, _horizontal ? Height - 4 : _trackedItem.Y + (int)Metrics.ToolBarHeight - 4);
+					Point pt = new Point(_trackedItem.X, _horizontal ? Height - 4 : _trackedItem.Y + Metrics.ToolBarHeight - 4);
 					pt = PointToScreen(pt);
 
 					CommandBarComboBox comboBox = (CommandBarComboBox)_trackedControl;
@@ -672,7 +672,7 @@ namespace ValleTia.StudioAppFramework
 
 							_activePopup = new PopupContainer(list);
 							_activePopup.Closed += popup_Closed;
-							_activePopup.Size = (list).CalcReqSize(_trackedItem.Width);
+							_activePopup.Size = list.CalcReqSize(_trackedItem.Width);
 							PopupManager.FromControl(this).ShowPopupAsync(_activePopup, pt);
 						}
 					}
