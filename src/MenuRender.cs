@@ -19,7 +19,7 @@ namespace ValleTia.StudioAppFramework
         private PopupMenu _popupMenu;
         private CommandBarPopup _popup;
 
-        public PopupMenuAccessibleObject(PopupMenu popupMenu, CommandBarPopup popup) : base((Control)popupMenu)
+        public PopupMenuAccessibleObject(PopupMenu popupMenu, CommandBarPopup popup) : base(popupMenu)
         {
             _popupMenu = popupMenu;
             _popup = popup;
@@ -148,7 +148,7 @@ namespace ValleTia.StudioAppFramework
     {
         private GalleryControl _gallery;
 
-        public GalleryControlAccessibleObject(GalleryControl galleryControl) : base((Control)galleryControl)
+        public GalleryControlAccessibleObject(GalleryControl galleryControl) : base(galleryControl)
         {
             _gallery = galleryControl;
         }
