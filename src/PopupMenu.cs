@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using ABB.Robotics.RobotStudio.Environment;
 
@@ -564,8 +563,7 @@ namespace ValleTia.StudioAppFramework
                     MenuItem item = (toplevel as PopupMenu)._trackItem;
                     if (item != null)
                     {
-                        bool retval = ExecuteItemCommand(item);
-                        return retval;
+                        return ExecuteItemCommand(item);
                     }
                 }
             }
@@ -653,7 +651,7 @@ namespace ValleTia.StudioAppFramework
                 // All popups close before the command runs, so the command does not run with the
                 // menu still on screen. The task is not awaited, so the method returns at once.
                 PopupManager.CloseAllPopups(false);
-                Task<bool> returnvalueInternalException = EnvironmentAPI.EventDispatcher.RaiseExecuteCommandAsync(item.Control as CommandBarButton, ExecuteCommandReason.Click, null);
+                EnvironmentAPI.EventDispatcher.RaiseExecuteCommandAsync(btn, ExecuteCommandReason.Click, null);
                 return true;
             }
             else if (item.Control is CommandBarButtonGroup)
