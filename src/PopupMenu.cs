@@ -403,7 +403,7 @@ namespace ValleTia.StudioAppFramework
                     }
                     return true;
                 }
-                else if (key == 0x26) //Up
+                else if (key == (int)Keys.Up)
                 {
                     if (_galleryControl != null && _galleryControl.TrackedItem != null)
                     {
@@ -437,7 +437,7 @@ namespace ValleTia.StudioAppFramework
 
                     return true;
                 }
-                else if (key == 0x28)	// Down
+                else if (key == (int)Keys.Down)
                 {
                     if (_galleryControl != null)
                     {
@@ -476,16 +476,16 @@ namespace ValleTia.StudioAppFramework
                     }
                     return true;
                 }
-                else if (key == 0x21) // PageUp
+                else if (key == (int)Keys.PageUp)
                 {
                     // PageUp is consumed without action, while PageDown is passed on.
                     return true;
                 }
-                else if (key == 0x22) // PageDown
+                else if (key == (int)Keys.PageDown)
                 {
                     return false;
                 }
-                else if (key == 0x25) //Left
+                else if (key == (int)Keys.Left)
                 {
                     if (_galleryControl != null && _galleryControl.TrackedItem != null)
                     {
@@ -499,7 +499,7 @@ namespace ValleTia.StudioAppFramework
 
                     return true;
                 }
-                else if (key == 0x27)	// Right
+                else if (key == (int)Keys.Right)
                 {
                     if (_galleryControl != null && _galleryControl.TrackedItem != null)
                     {
@@ -519,7 +519,7 @@ namespace ValleTia.StudioAppFramework
 
                     return true;
                 }
-                else if (key == 0x0D)	// Enter
+                else if (key == (int)Keys.Enter)
                 {
                     // Check for active gallery
                     if (_galleryControl != null && _galleryControl.TrackedItem != null)
@@ -541,13 +541,13 @@ namespace ValleTia.StudioAppFramework
                 // Signalerar att en nyckel knappas upp. Nyckelvärdet anges i wParam.
                 int key = m.WParam.ToInt32();
                 // Key-up of the arrow keys is swallowed to match the key-down handling above.
-                if (key == 0x26)	// Up
+                if (key == (int)Keys.Up)
                     return true;
-                else if (key == 0x28)	// Down
+                else if (key == (int)Keys.Down)
                     return true;
-                else if (key == 0x25)	// Left
+                else if (key == (int)Keys.Left)
                     return true;
-                else if (key == 0x27)	// Right
+                else if (key == (int)Keys.Right)
                     return true;
 
                 return false;
