@@ -116,19 +116,19 @@ namespace ValleTia.StudioAppFramework
       ShowPopupAsync(popup, pt, new Rectangle(0, 0, 0, 0));
     }
 
-    public void ShowPopupAsync(PopupBase popupMenu, Point preferredLocation, Rectangle rectAvoid)
+    public void ShowPopupAsync(PopupBase popup, Point preferredLocation, Rectangle rectAvoid)
     {
       try
       {
-        var m = popupMenu as PopupMenu;
+        var menu = popup as PopupMenu;
 
-        if (m != null)
+        if (menu != null)
         {
-          m.UpdateContent();
-          m.Render();            
+          menu.UpdateContent();
+          menu.Render();            
         }
         
-        if (!popupMenu.HasValidContent)
+        if (!popup.HasValidContent)
         {
           return;
         }
@@ -138,14 +138,14 @@ namespace ValleTia.StudioAppFramework
           // The focus is saved only when the first popup opens, so the original window gets focus
           // back after all popups close.
           _focusWnd = Win32.GetFocus();
-          popupMenu.Owner = _form;
+          popup.Owner = _form;
         }
         else
         {
-          popupMenu.Owner = _activePopup;
+          popup.Owner = _activePopup;
         }
 
-        _activePopup = popupMenu;
+        _activePopup = popup;
         _popups.Add(_activePopup);
         _activePopup.PopupManager = this;
 
@@ -178,18 +178,18 @@ namespace ValleTia.StudioAppFramework
     /// Uses the larger free space above or below rectAvoid, capped at three quarters of the screen
     /// height; e.g. 600 above and 200 below gives 596.
     /// </summary>
-    static int CalculatePopupMaxHeight(PopupBase popupMenu, Rectangle rectAvoid)
+    static int CalculatePopupMaxHeight(PopupBase popup, Rectangle rectAvoid)
     {
-      var s = Screen.FromPoint(popupMenu.PreferredLocation);
+      var s = Screen.FromPoint(popup.PreferredLocation);
       var r = s.WorkingArea;
       r.Inflate(-2, -2);
 
       var above = rectAvoid.Top > r.Top ? rectAvoid.Top - r.Top : 0;
       var below = r.Bottom > rectAvoid.Bottom ? r.Bottom - rectAvoid.Bottom : 0;
-      int half = Math.Max(above, below) - 4;
-      half = Math.Min(half, s.WorkingArea.Height * 3 / 4);
+      int maxHeight = Math.Max(above, below) - 4;
+      maxHeight = Math.Min(maxHeight, s.WorkingArea.Height * 3 / 4);
 
-      return half;
+      return maxHeight;
     }
 
     void AdjustPopupPosition(PopupBase popup, Rectangle rectAvoid)
