@@ -131,7 +131,7 @@ namespace ValleTia.StudioAppFramework
         {
             // Opacity runs 7/8, 6/8, down to 0; any failure setting it is ignored so that the
             // close still happens.
-            Opacity = (((8 - times)) / ((double)8));
+            Opacity = (8 - times) / 8.0;
         }
         catch
         {
