@@ -46,14 +46,14 @@ namespace ValleTia.StudioAppFramework
 			var height = Items.Count * ItemHeight;
 			var width = minWidth;
 
-			for (var q = 0; q < Items.Count; q++)
+			for (var i = 0; i < Items.Count; i++)
 			{
 				// The 8 pixels leave room for the text inset and border used when drawing items.
-				var f = 8 + (int)gr.MeasureString(((CommandBarComboBoxItem)Items[q]).Text, ThemeManager.Font, 9999, _sf).Width;
+				var itemWidth = 8 + (int)gr.MeasureString(((CommandBarComboBoxItem)Items[i]).Text, ThemeManager.Font, 9999, _sf).Width;
 
-				if (f > width)
+				if (itemWidth > width)
 				{
-					width = f;
+					width = itemWidth;
 				}
 			}
     
