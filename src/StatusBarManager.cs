@@ -20,7 +20,7 @@ namespace ValleTia.StudioAppFramework
 
             _statusBar = mainForm.StatusBar;
 
-            _mainForm.Resize += new EventHandler(_mainFor_Resize);
+            _mainForm.Resize += new EventHandler(_mainForm_Resize);
 
             bool bShowGripper = _mainForm.WindowState != FormWindowState.Maximized;
             _statusBar.ShowGripper(bShowGripper);
@@ -75,7 +75,7 @@ namespace ValleTia.StudioAppFramework
         /// <summary>
         /// Maximizing or restoring raises Resize, so the gripper state is checked here.
         /// </summary>
-        void _mainFor_Resize(object sender, System.EventArgs e)
+        void _mainForm_Resize(object sender, System.EventArgs e)
         {
             bool bShowGripper = _mainForm.WindowState != FormWindowState.Maximized;
             _statusBar.ShowGripper(bShowGripper);
