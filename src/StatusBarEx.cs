@@ -315,9 +315,9 @@ namespace ValleTia.StudioAppFramework
                     using (SolidBrush backBrush = new SolidBrush(info.Pane.BackColor))
                         g.FillRectangle(backBrush, r);
 
-                    Rectangle fill2 = new Rectangle(r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1);
+                    Rectangle backOutline = new Rectangle(r.X - 1, r.Y - 1, r.Width + 1, r.Height + 1);
                     using (Pen backPen = new Pen(Color.FromArgb(90, info.Pane.BackColor)))
-                        g.DrawRectangle(backPen, fill2);
+                        g.DrawRectangle(backPen, backOutline);
                 }
 
                 if (info.Pane.ShowBorder)
@@ -326,7 +326,7 @@ namespace ValleTia.StudioAppFramework
 
                 if (info.Pane.Control == null && info.Pane.Text != null)
                 {
-                    gradientBrush = info.Pane.ForeColor != Color.Empty ? new SolidBrush(info.Pane.ForeColor) : ThemeColors.StatusBarTextBrush;
+                    Brush textBrush = info.Pane.ForeColor != Color.Empty ? new SolidBrush(info.Pane.ForeColor) : ThemeColors.StatusBarTextBrush;
                     // The text is widened back to the pane's full width so only the vertical inset
                     // remains.
                     r.Inflate(4, 0);
@@ -338,10 +338,10 @@ namespace ValleTia.StudioAppFramework
                         info.Pane.TextAlignment == HorizontalAlignment.Center ? StringAlignment.Center : StringAlignment.Far));
                     sf.LineAlignment = StringAlignment.Center;
 
-                    g.DrawString(info.Pane.Text, ThemeManager.Font, gradientBrush, r, sf);
+                    g.DrawString(info.Pane.Text, ThemeManager.Font, textBrush, r, sf);
                     sf.Dispose();
                     if (info.Pane.ForeColor != Color.Empty)
-                        gradientBrush.Dispose();
+                        textBrush.Dispose();
                 }
 
                 // A two-pixel separator at each pane's left edge: shadow line first, highlight one
