@@ -137,51 +137,51 @@ namespace ValleTia.StudioAppFramework
 
             bool needF1Hint = CanHandleF1();
 
-            int textHeight2 = 0;
+            int bottomAreaHeight = 0;
             if (needDisabledReason || needF1Hint)
             {
                 // Separator position in the lower area; OnPaint draws the line here.
                 _bottomAreaPos = _boldTextLineHeight + Metrics.AdjustForDpi(18) + textHeight + 5;
-                textHeight2 = Metrics.AdjustForDpi(6);
+                bottomAreaHeight = Metrics.AdjustForDpi(6);
                 if (needDisabledReason)
                 {
                     size = g.MeasureString(Properties.Resources.CommandDisabled, ThemeManager.BoldFont, this.Width - Metrics.AdjustForDpi(32), _sf);
-                    textHeight2 += (int)size.Height + 1;
+                    bottomAreaHeight += (int)size.Height + 1;
 
                     size = g.MeasureString(_disabledReason, ThemeManager.Font, this.Width - Metrics.AdjustForDpi(32), _sf);
-                    textHeight2 += (int)size.Height + 1;
+                    bottomAreaHeight += (int)size.Height + 1;
                 }
                 // Extra gap only when both the disabled reason and the F1 hint are shown, matching
                 // OnPaint.
                 if (needDisabledReason && needF1Hint)
                 {
-                    textHeight2 += Metrics.AdjustForDpi(4);
+                    bottomAreaHeight += Metrics.AdjustForDpi(4);
                 }
                 if (needF1Hint)
                 {
                     size = g.MeasureString(Properties.Resources.PressF1, ThemeManager.BoldFont, this.Width - Metrics.AdjustForDpi(32), _sf);
-                    textHeight2 += (int)size.Height + 1;
+                    bottomAreaHeight += (int)size.Height + 1;
                 }
             }
 
             // Built the same way as the title drawn in OnPaint so the measured and drawn widths
             // agree.
-            string f1Help = _caption.Replace("&", "").Replace("...", "");
+            string title = _caption.Replace("&", "").Replace("...", "");
             if (_control is CommandBarButton && ((CommandBarButton)_control).KeyboardShortcuts != null
                 && ((CommandBarButton)_control).KeyboardShortcuts.Length != 0)
             {
                 // Only the first shortcut is shown, formatted by the Keys converter.
                 string keyString = System.ComponentModel.TypeDescriptor.GetConverter(typeof(Keys)).ConvertToString(((CommandBarButton)_control).KeyboardShortcuts[0]);
-                f1Help += " (" + keyString + ")";
+                title += " (" + keyString + ")";
             }
-            size = g.MeasureString(f1Help, ThemeManager.BoldFont, new Point(), _sf);
+            size = g.MeasureString(title, ThemeManager.BoldFont, new Point(), _sf);
             // 16 scaled pixels are left for the left and right margins.
             int widthDiff = (Convert.ToInt32(Math.Ceiling(size.Width))) - (this.Width - Metrics.AdjustForDpi(16));
             if (widthDiff > 0)
             {
                 this.Width = this.Width + widthDiff;
             }
-            this.Height = _boldTextLineHeight + Metrics.AdjustForDpi(18) + textHeight + 10 + textHeight2;
+            this.Height = _boldTextLineHeight + Metrics.AdjustForDpi(18) + textHeight + 10 + bottomAreaHeight;
 
             g.Dispose();
         }
@@ -228,9 +228,9 @@ namespace ValleTia.StudioAppFramework
 
             Graphics g = e.Graphics;
 
-            Color c1 = Color.FromArgb(254, 254, 254);
-            Color c2 = Color.FromArgb(201, 217, 239);
-            Brush backBrush = new LinearGradientBrush(this.ClientRectangle, c1, c2, LinearGradientMode.Vertical);
+            Color topColor = Color.FromArgb(254, 254, 254);
+            Color bottomColor = Color.FromArgb(201, 217, 239);
+            Brush backBrush = new LinearGradientBrush(this.ClientRectangle, topColor, bottomColor, LinearGradientMode.Vertical);
             g.FillRectangle(backBrush, this.ClientRectangle);
             backBrush.Dispose();
 
@@ -249,14 +249,14 @@ namespace ValleTia.StudioAppFramework
             }
             else
             {
-                string f1Help = _caption.Replace("&", "").Replace("...", "");
+                string title = _caption.Replace("&", "").Replace("...", "");
                 if (_control is CommandBarButton && ((CommandBarButton)_control).KeyboardShortcuts != null
                     && ((CommandBarButton)_control).KeyboardShortcuts.Length != 0)
                 {
                     string keyString = System.ComponentModel.TypeDescriptor.GetConverter(typeof(Keys)).ConvertToString(((CommandBarButton)_control).KeyboardShortcuts[0]);
-                    f1Help += " (" + keyString + ")";
+                    title += " (" + keyString + ")";
                 }
-                g.DrawString(f1Help, ThemeManager.BoldFont, ThemeColors.ToolTipTextBrush, new RectangleF(Metrics.AdjustForDpi(8), 10, this.Width - Metrics.AdjustForDpi(16), _boldTextLineHeight), _sf);
+                g.DrawString(title, ThemeManager.BoldFont, ThemeColors.ToolTipTextBrush, new RectangleF(Metrics.AdjustForDpi(8), 10, this.Width - Metrics.AdjustForDpi(16), _boldTextLineHeight), _sf);
 
                 if (_text != null && _text != "")
                 {
