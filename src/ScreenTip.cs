@@ -197,8 +197,8 @@ namespace ValleTia.StudioAppFramework
             _closeTimer.Interval = 20000;
             _closeTimer.Tick += new EventHandler(_closeTimer_Tick);
 
-            // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW
-            Win32.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x53u);
+            Win32.SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0,
+                Win32.SWP.NOSIZE | Win32.SWP.NOMOVE | Win32.SWP.NOACTIVATE | Win32.SWP.SHOWWINDOW);
             Visible = true;
 
             _activeToolTip = this;
@@ -216,7 +216,7 @@ namespace ValleTia.StudioAppFramework
             {
                 CreateParams cp = base.CreateParams;
                 cp.ClassStyle |= Win32.CS_DROPSHADOW;
-                // Extra window class style bit added alongside the drop shadow.
+                // CS_SAVEBITS, set alongside the drop shadow as PopupBase also does.
                 cp.ClassStyle |= 0x800;
                 return cp;
             }
