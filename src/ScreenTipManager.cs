@@ -48,12 +48,10 @@ namespace ValleTia.StudioAppFramework
         /// </summary>
         public void SetTrackedControl(CommandBarControl ctl)
         {
-            /*** begin DTOOLS-2447 ***/
             if (!UIEnvironment.ShowScreenTips)
             {
                 ctl = null;
             }
-            /*** end ***/
 
             if (ctl == _trackedControl)
                 return;
@@ -102,12 +100,10 @@ namespace ValleTia.StudioAppFramework
         /// </summary>
         internal void SetTrackedText(string text)
         {
-            /*** begin DTOOLS-2447 ***/
             if (!UIEnvironment.ShowScreenTips)
             {
                 text = null;
             }
-            /*** end ***/
 
             if (text == _trackedText)
                 return;
