@@ -170,14 +170,25 @@ namespace ValleTia.StudioAppFramework
 			return previous;
 		}
 
-		/// <summary>Gives the mouse capture to the control; returns the previous capturing handle.</summary>
+		/// <summary>Gives the mouse capture to the control, taking it from every other holder first; returns the previous capturing handle.</summary>
 		public static IntPtr SetCapture(IntPtr hWnd)
 		{
 			IntPtr previous = _capture != null && _capture.Capture ? _capture.Handle : IntPtr.Zero;
 			_capture = Control.FromHandle(hWnd);
+			foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+				ReleaseOtherCaptures(f);
 			if (_capture != null)
 				_capture.Capture = true;
 			return previous;
+		}
+
+		/// <summary>Takes the capture from the control and its children, except from the one SetCapture gives it to.</summary>
+		static void ReleaseOtherCaptures(Control control)
+		{
+			if (control != _capture && control.Capture)
+				control.Capture = false;
+			foreach (Control child in control.Controls)
+				ReleaseOtherCaptures(child);
 		}
 
 		/// <summary>Takes the mouse capture from the control given it by SetCapture.</summary>
